@@ -1,0 +1,20 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+
+namespace Elvivia.Hideout;
+
+internal sealed class PollClock : IPollClock {
+  private readonly Stopwatch clock = Stopwatch.StartNew();
+  private readonly int waitMs;
+  /// <summary>
+  /// The 5 ms floor keeps the loop from spinning.
+  /// </summary>
+  public PollClock(int waitMs = 20) { this.waitMs = Math.Max(5,waitMs); }
+  public long Milliseconds => clock.ElapsedMilliseconds;
+  public DateTimeOffset UtcNow => DateTimeOffset.UtcNow;
+  /// <summary>
+  /// Returns as soon as the token is canceled, so shutdown is not held for a full wait.
+  /// </summary>
+  public void Wait(CancellationToken token) { token.WaitHandle.WaitOne(waitMs); }
+}
