@@ -95,7 +95,8 @@ namespace Elvivia.Timeless
             zoom.ForeColor = Color.FromArgb(24, 28, 34); zoom.BackColor = Color.White;
             zoom.HandleCreated += (_, __) => SizeZoomSelector();
             zoom.FontChanged += (_, __) => SizeZoomSelector();
-            DpiChanged += (_, __) => SizeZoomSelector();
+            // Runtimes without per-monitor DPI events (Mono) keep the first size.
+            try { FollowDpi(); } catch (TypeLoadException) { }
 
             notice.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             notice.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
@@ -234,6 +235,9 @@ namespace Elvivia.Timeless
             ready = true;
             notice.Visible = false; current.Control.BringToFront();
         }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void FollowDpi() { DpiChanged += (_, __) => SizeZoomSelector(); }
 
         private void SizeZoomSelector()
         {
