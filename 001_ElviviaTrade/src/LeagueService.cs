@@ -12,6 +12,12 @@ namespace Elvivia.Trade
 {
     internal static class LeagueService
     {
+        /// <summary>
+        /// The official league list, unless the ELVIVIA_TRADE_LEAGUES_URL setting points elsewhere.
+        /// </summary>
+        internal static string Address =>
+            Environment.GetEnvironmentVariable("ELVIVIA_TRADE_LEAGUES_URL") ?? "https://pathofexile.tw/api/trade/data/leagues";
+
         internal static async Task<IReadOnlyList<LeagueEntry>> FetchAsync(
             CancellationToken token)
         {
@@ -36,7 +42,7 @@ namespace Elvivia.Trade
                         "User-Agent", "ELVIVIA-TradeWindow/1.0");
                     client.DefaultRequestHeaders.TryAddWithoutValidation(
                         "Accept", "application/json");
-                    using (var response = await client.GetAsync("https://pathofexile.tw/api/trade/data/leagues",
+                    using (var response = await client.GetAsync(Address,
                         HttpCompletionOption.ResponseHeadersRead, token))
                     {
                         if (response.StatusCode != HttpStatusCode.OK ||

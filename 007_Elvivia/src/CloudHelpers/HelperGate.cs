@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32.SafeHandles;
-using Elvivia.Timeless;
 
 namespace Elvivia.CloudHelpers
 {

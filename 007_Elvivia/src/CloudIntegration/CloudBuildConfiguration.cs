@@ -2,7 +2,6 @@ using System;
 using System.Security.Cryptography;
 using Microsoft.Win32.SafeHandles;
 using Elvivia.CloudLicense;
-using Elvivia.Timeless;
 
 namespace Elvivia.CloudIntegration
 {
