@@ -23,7 +23,7 @@ public sealed record InventoryUiSnapshot(
     long? TradeAddress = null,
     long? StashPageContainerAddress = null,
     int? StashPageIndex = null,
-    InventoryUiProjection Projection = InventoryUiProjection.QtyKeyed,
+    InventoryUiProjection? Projection = null,
     IReadOnlyList<InventoryUiTarget>? Targets = null,
     IReadOnlyList<string>? Notes = null)
 {

@@ -140,7 +140,7 @@ internal static class RecoveredWorldReader
         return true;
     }
 
-    private sealed class Reader
+    internal sealed class Reader
     {
         private readonly IMemoryAccessor memory;
         private readonly CancellationToken token;

@@ -10,6 +10,9 @@ namespace JalbeLio.LocalRuntime;
 public interface IGameSessionFactory
 {
     IReadOnlyList<ProcessCandidate> ListCandidates();
+    /// <summary>
+    /// The returned session is IDisposable, so the caller owns it and must dispose it.
+    /// </summary>
     IGameSession OpenSelected(ProcessCandidate candidate);
 }
 
@@ -21,6 +24,7 @@ public interface IGameSession : IDisposable
     bool IsRunning();
     /// <summary>
     /// The account name is left out unless it is requested. The scan accepts cancellation.
+    /// Omitting both arguments leaves includeAccountName false and the scan uncancellable.
     /// </summary>
     ReadOnlySnapshot ScanRecoveredPoe1TaiwanLayout(
         bool includeAccountName = false,
@@ -31,5 +35,9 @@ internal interface IMemoryAccessor : IDisposable
 {
     bool IsRunning();
     bool TryQuery(long address, out MemoryRegion region);
+    /// <summary>
+    /// Fills the first count bytes of buffer. A false result means the read failed, so check it
+    /// before using buffer; on false the caller discards the buffer.
+    /// </summary>
     bool TryRead(long address, byte[] buffer, int count);
 }

@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+
+namespace JalbeLio.LocalRuntime;
+
+/// <summary>
+/// The parts of the game's own layout that no other file fixes: signature bytes and structure
+/// offsets. They are kept here, in one place, and are unverified against a running game.
+/// </summary>
+internal static class RecoveredLayout
+{
+    /// <summary>
+    /// A RIP-relative load of the game-state global: the 32-bit displacement follows the 3 opcode
+    /// bytes, and the target is counted from the end of the 7-byte instruction.
+    /// </summary>
+    internal static readonly Signature GameGlobal = new("GameGlobal",
+        "48 8B 05 ?? ?? ?? ?? 48 8B 58 08 48 85 DB 74 ?? 48 8B 03", 3, 7);
+    internal static readonly Signature AccountName = new("AccountName",
+        "48 8D 0D ?? ?? ?? ?? E8 ?? ?? ?? ?? 48 8B 5C 24 ?? 48 83 C4 20 5F C3", 3, 7);
+    internal const int StateRootOffset = 0x8;
+    internal const int LoadingStateOffset = 0x10;
+    internal const int InGameStateOffset = 0x20;
+    internal const int GameUiRootOffset = 0xA0;
+    internal const int AccountNameOffset = 0x8;
+    /// <summary>
+    /// From the player entity (InGameState, 0x218, 0x980, 0x10 as RecoveredWorldReader reads it)
+    /// to its life component, then each resource's current, maximum and reserved values.
+    /// </summary>
+    internal const int LifeComponentOffset = 0x28;
+    internal const int LifeOffsets = 0x1A8;
+    internal const int ManaOffsets = 0x1F8;
+    internal const int CurrentOffset = 0x30, MaximumOffset = 0x2C, ReservedOffset = 0x34;
+}
+
+/// <summary>
+/// A byte pattern ("??" matches any byte) and where its RIP-relative displacement sits.
+/// </summary>
+internal sealed class Signature
+{
+    internal string Name { get; }
+    internal byte?[] Pattern { get; }
+    internal int DisplacementOffset { get; }
+    internal int InstructionLength { get; }
+    internal Signature(string name, string pattern, int displacementOffset, int instructionLength)
+    {
+        Name = name; DisplacementOffset = displacementOffset; InstructionLength = instructionLength;
+        Pattern = pattern.Split(' ').Select(p => p == "??" ? (byte?)null : byte.Parse(p, NumberStyles.HexNumber, CultureInfo.InvariantCulture)).ToArray();
+    }
+}
+
+internal static class PatternScanner
+{
+    private const int Chunk = 0x10000;
+    private const uint Committed = 0x1000, NoAccess = 0x01, Guard = 0x100;
+
+    /// <summary>
+    /// Scans [start, start + size) in bounded chunks that overlap by the pattern length, so a match
+    /// across a chunk edge is still found once. Only a single match gives UniqueAddress; none or
+    /// several leave it null. Regions the accessor reports as uncommitted or guarded are skipped
+    /// and counted; an unreadable chunk marks ReadFailure.
+    /// </summary>
+    internal static SignatureResult Scan(IMemoryAccessor memory, long start, long size, Signature signature, CancellationToken token)
+    {
+        var matches = new List<long>();
+        long skipped = 0; bool failure = false;
+        int length = signature.Pattern.Length;
+        long end = start + size;
+        for (long address = start; address < end;)
+        {
+            token.ThrowIfCancellationRequested();
+            long regionEnd = end;
+            if (memory.TryQuery(address, out var region))
+            {
+                regionEnd = Math.Min(end, region.Base + (long)region.Size);
+                if (regionEnd <= address) regionEnd = Math.Min(end, address + Chunk);
+                if (region.State != Committed || (region.Protect & (NoAccess | Guard)) != 0)
+                {
+                    skipped += regionEnd - address; address = regionEnd; continue;
+                }
+            }
+            long chunkEnd = Math.Min(regionEnd, address + Chunk);
+            int count = (int)Math.Min(chunkEnd - address + length - 1, end - address);
+            var buffer = new byte[count];
+            if (!memory.TryRead(address, buffer, count)) { failure = true; skipped += chunkEnd - address; address = chunkEnd; continue; }
+            for (int i = 0; i + length <= count && address + i < chunkEnd; i++)
+            {
+                int j = 0;
+                while (j < length && (signature.Pattern[j] is not byte b || buffer[i + j] == b)) j++;
+                if (j == length && !matches.Contains(address + i)) matches.Add(address + i);
+            }
+            address = chunkEnd;
+        }
+        long? unique = matches.Count == 1 ? matches[0] : null;
+        string detail = matches.Count == 1 ? "唯一相符" : matches.Count == 0 ? "找不到特徵" : "特徵不唯一（" + matches.Count + " 處）";
+        return new SignatureResult(signature.Name, unique, matches.Count, failure, skipped, detail);
+    }
+
+    /// <summary>
+    /// The address a unique match's RIP-relative operand points at, or null when unreadable.
+    /// </summary>
+    internal static long? Target(IMemoryAccessor memory, SignatureResult result, Signature signature)
+    {
+        if (result.UniqueAddress is not long match) return null;
+        var raw = new byte[4];
+        if (!memory.TryRead(match + signature.DisplacementOffset, raw, 4)) return null;
+        return match + signature.InstructionLength + BitConverter.ToInt32(raw, 0);
+    }
+}
