@@ -99,7 +99,10 @@ public sealed class LocalGameSession : IGameSession
     {
         long? inGame = layoutInGameState ?? ScanRecoveredPoe1TaiwanLayout(false, token).InGameState;
         if (inGame is not long state) throw new InvalidOperationException("POE 結構特徵尚未唯一核實。");
-        return RecoveredWorldReader.Read(Memory, state, token);
+        var world = RecoveredWorldReader.Read(Memory, state, token);
+        // An unreadable state means the layout may have moved: the next read scans again.
+        if (world.ServerState == null) layoutInGameState = null;
+        return world;
     }
 
     /// <summary>

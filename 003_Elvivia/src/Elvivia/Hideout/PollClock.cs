@@ -18,3 +18,12 @@ internal sealed class PollClock : IPollClock {
   /// </summary>
   public void Wait(CancellationToken token) { token.WaitHandle.WaitOne(waitMs); }
 }
+
+/// <summary>
+/// Elapsed time, the current time and a short wait, so a test can drive the monitor's cadence.
+/// </summary>
+internal interface IPollClock {
+  long Milliseconds { get; }
+  DateTimeOffset UtcNow { get; }
+  void Wait(CancellationToken token);
+}
