@@ -12,7 +12,7 @@ namespace JalbeLio.LocalRuntime;
 public sealed class LocalGameSession : IGameSession
 {
     private static readonly string[] GameNames = { "PathOfExile", "PathOfExileSteam" };
-    private long? layoutInGameState;
+    private ReadOnlySnapshot? layout;
     internal IMemoryAccessor Memory { get; }
     public SelectedProcess Process { get; }
     public LocalCapabilities Capabilities => LocalCapabilities.Bundled;
@@ -86,22 +86,25 @@ public sealed class LocalGameSession : IGameSession
             accountObject = PatternScanner.Target(Memory, account, RecoveredLayout.AccountName);
             accountName = reader.Unicode(reader.Pointer(accountObject, RecoveredLayout.AccountNameOffset, 2));
         }
-        layoutInGameState = inGame;
-        return new ReadOnlySnapshot(Process, DateTimeOffset.UtcNow, game, account, global, stateRoot, inGame, ui,
+        return layout = new ReadOnlySnapshot(Process, DateTimeOffset.UtcNow, game, account, global, stateRoot, inGame, ui,
             loading, accountObject, accountName, notes.AsReadOnly());
     }
 
     /// <summary>
-    /// The area, hideout and in-game state under the scanned layout; the layout is scanned once
-    /// and again whenever it gave no in-game state.
+    /// The last scanned layout, scanned again whenever it gave no in-game state.
+    /// </summary>
+    internal ReadOnlySnapshot Layout(CancellationToken token) =>
+        layout is { InGameState: not null } ? layout : ScanRecoveredPoe1TaiwanLayout(false, token);
+
+    /// <summary>
+    /// The area, hideout and in-game state under the scanned layout.
     /// </summary>
     internal WorldSnapshot ReadWorld(CancellationToken token)
     {
-        long? inGame = layoutInGameState ?? ScanRecoveredPoe1TaiwanLayout(false, token).InGameState;
-        if (inGame is not long state) throw new InvalidOperationException("POE 結構特徵尚未唯一核實。");
+        if (Layout(token).InGameState is not long state) throw new InvalidOperationException("POE 結構特徵尚未唯一核實。");
         var world = RecoveredWorldReader.Read(Memory, state, token);
         // An unreadable state means the layout may have moved: the next read scans again.
-        if (world.ServerState == null) layoutInGameState = null;
+        if (world.ServerState == null) layout = null;
         return world;
     }
 
@@ -111,7 +114,7 @@ public sealed class LocalGameSession : IGameSession
     internal PlayerVitals ReadPlayerVitals(CancellationToken token)
     {
         var reader = new RecoveredWorldReader.Reader(Memory, token);
-        long? player = reader.Pointer(reader.Pointer(reader.Pointer(layoutInGameState, 0x218), 0x980), 0x10);
+        long? player = reader.Pointer(reader.Pointer(reader.Pointer(layout?.InGameState, 0x218), 0x980), 0x10);
         long? life = reader.Pointer(player, RecoveredLayout.LifeComponentOffset);
         int? Field(int resource, int offset) => reader.Int32(life, resource + offset);
         return new PlayerVitals(life == null ? null : player,

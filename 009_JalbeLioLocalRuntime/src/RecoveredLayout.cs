@@ -33,6 +33,24 @@ internal static class RecoveredLayout
     internal const int LifeOffsets = 0x1A8;
     internal const int ManaOffsets = 0x1F8;
     internal const int CurrentOffset = 0x30, MaximumOffset = 0x2C, ReservedOffset = 0x34;
+
+    /// <summary>
+    /// The UI tree under GameUiRoot that the snapshot reader follows: panels, their item lists
+    /// (begin and end pointers of widget arrays), each widget's item, cell and logical position.
+    /// </summary>
+    internal static class Ui
+    {
+        internal const int CameraWidth = 0x2A8, CameraHeight = 0x2AC, UiScale = 0x1D8;
+        internal const int InventoryPanel = 0x558, StashPanel = 0x560, GuildStashPanel = 0x568, VendorPanel = 0x5A0, TradePanel = 0x5B8;
+        internal const int ChatPanel = 0x470, HoveredWidget = 0x1E8, CursorState = 0x23C;
+        internal const int Visible = 0x161, VisibleBit = 0x08;
+        internal const int InventoryGrid = 0x3A8, OfferGrid = 0x3B0, RewardGrid = 0x3B8, ConfirmButton = 0x3C0;
+        internal const int ItemsBegin = 0x20, ItemsEnd = 0x28;
+        internal const int WidgetItem = 0x440, WidgetGridX = 0x448, WidgetGridY = 0x44C, WidgetState = 0x450;
+        internal const int PositionX = 0x98, PositionY = 0x9C, SizeX = 0x118, SizeY = 0x11C, Text = 0x2E8;
+        internal const int ItemEntityId = 0x60, ItemMetadata = 0x08, ItemWidth = 0x70, ItemHeight = 0x74, ItemQuantity = 0x78;
+        internal const int MaximumItems = 60;
+    }
 }
 
 /// <summary>
