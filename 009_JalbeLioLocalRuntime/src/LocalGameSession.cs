@@ -9,7 +9,7 @@ namespace JalbeLio.LocalRuntime;
 /// <summary>
 /// One opened game process, held by pid and creation time, read through a read-only accessor.
 /// </summary>
-public sealed class LocalGameSession : IGameSession
+public sealed partial class LocalGameSession : IGameSession
 {
     private static readonly string[] GameNames = { "PathOfExile", "PathOfExileSteam" };
     private ReadOnlySnapshot? layout;
@@ -72,11 +72,6 @@ public sealed class LocalGameSession : IGameSession
         var reader = new RecoveredWorldReader.Reader(Memory, cancellationToken);
         var game = PatternScanner.Scan(Memory, Process.ModuleBase, Process.ModuleSize, RecoveredLayout.GameGlobal, cancellationToken);
         long? global = PatternScanner.Target(Memory, game, RecoveredLayout.GameGlobal);
-        // Every link must read as an aligned pointer in user space; one that fails leaves the rest null.
-        long? stateRoot = reader.Pointer(global, RecoveredLayout.StateRootOffset);
-        long? inGame = reader.Pointer(stateRoot, RecoveredLayout.InGameStateOffset);
-        long? ui = reader.Pointer(inGame, RecoveredLayout.GameUiRootOffset);
-        long? loading = reader.Pointer(stateRoot, RecoveredLayout.LoadingStateOffset);
         if (global == null) notes.Add("遊戲狀態特徵：" + game.Detail);
         var account = new SignatureResult(RecoveredLayout.AccountName.Name, null, 0, false, 0, "未要求帳號名稱");
         long? accountObject = null; string? accountName = null;
@@ -86,7 +81,22 @@ public sealed class LocalGameSession : IGameSession
             accountObject = PatternScanner.Target(Memory, account, RecoveredLayout.AccountName);
             accountName = reader.Unicode(reader.Pointer(accountObject, RecoveredLayout.AccountNameOffset, 2));
         }
-        return layout = new ReadOnlySnapshot(Process, DateTimeOffset.UtcNow, game, account, global, stateRoot, inGame, ui,
+        return layout = Follow(global, game, account, accountObject, accountName, notes, cancellationToken);
+    }
+
+    /// <summary>
+    /// The structures under a game global. Every link must read as an aligned pointer in user
+    /// space; one that fails leaves the rest null.
+    /// </summary>
+    private ReadOnlySnapshot Follow(long? global, SignatureResult game, SignatureResult account, long? accountObject, string? accountName,
+        List<string> notes, CancellationToken token)
+    {
+        var reader = new RecoveredWorldReader.Reader(Memory, token);
+        long? stateRoot = reader.Pointer(global, RecoveredLayout.StateRootOffset);
+        long? inGame = reader.Pointer(stateRoot, RecoveredLayout.InGameStateOffset);
+        long? ui = reader.Pointer(inGame, RecoveredLayout.GameUiRootOffset);
+        long? loading = reader.Pointer(stateRoot, RecoveredLayout.LoadingStateOffset);
+        return new ReadOnlySnapshot(Process, DateTimeOffset.UtcNow, game, account, global, stateRoot, inGame, ui,
             loading, accountObject, accountName, notes.AsReadOnly());
     }
 

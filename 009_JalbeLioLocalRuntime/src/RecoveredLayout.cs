@@ -51,6 +51,17 @@ internal static class RecoveredLayout
         internal const int ItemEntityId = 0x60, ItemMetadata = 0x08, ItemWidth = 0x70, ItemHeight = 0x74, ItemQuantity = 0x78;
         internal const int MaximumItems = 60;
     }
+
+    /// <summary>
+    /// An item's mods component: rarity, the explicit mod list (records of ModRecordSize bytes),
+    /// and in each record the mod row with its id, name, tier and generation kind (1 prefix, 2 suffix).
+    /// </summary>
+    internal static class Craft
+    {
+        internal const int ModsComponent = 0x30, Rarity = 0x94, ExplicitBegin = 0xC0, ExplicitEnd = 0xC8, ModRecordSize = 0x38;
+        internal const int ModRow = 0x28, ModId = 0x00, ModName = 0x64, ModTier = 0x5C, ModKind = 0x60;
+        internal const int StashGrid = 0x3A8, MaximumMods = 32;
+    }
 }
 
 /// <summary>
