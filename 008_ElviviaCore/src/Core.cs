@@ -19,7 +19,7 @@ public sealed class UltItem{public string Id="",Widget="",Metadata="",Quantity="
 /// Eligible is true only when Reason is exactly "eligible".
 /// </summary>
 public sealed class UltResult{public bool Eligible=>Reason=="eligible";public string Reason="",Matched="",Text="";public int Tier;}
-public sealed class UltPlan{public int Total,Eligible,Protected,SkippedCount,Grouped,Remaining;public List<(int,List<UltItem>)> Groups=new List<(int,List<UltItem>)>();public List<(UltItem,UltResult)> Kept=new List<(UltItem,UltResult)>(),Skipped=new List<(UltItem,UltResult)>();public Dictionary<int,List<UltItem>> Remainders=new Dictionary<int,List<UltItem>>();}
+public sealed class UltPlan{public int Total,Eligible,Protected,SkippedCount,Grouped,Remaining;public List<(int Tier,List<UltItem> Items)> Groups=new List<(int,List<UltItem>)>();public List<(UltItem,UltResult)> Kept=new List<(UltItem,UltResult)>(),Skipped=new List<(UltItem,UltResult)>();public Dictionary<int,List<UltItem>> Remainders=new Dictionary<int,List<UltItem>>();}
 public sealed class UltModifier{public string Id="",Name="",Tiers="",Desc="";public bool Hidden;public int Sprite;public string Label=>Name+(Tiers!=""?" "+Tiers:"");}
 public static class TradeQuery{
 public sealed class TradeException:Exception{public TradeException(string m):base(m){}}

@@ -50,6 +50,12 @@ internal static class RecoveredLayout
         internal const int PositionX = 0x98, PositionY = 0x9C, SizeX = 0x118, SizeY = 0x11C, Text = 0x2E8;
         internal const int ItemEntityId = 0x60, ItemMetadata = 0x08, ItemWidth = 0x70, ItemHeight = 0x74, ItemQuantity = 0x78;
         internal const int MaximumItems = 60;
+        /// <summary>
+        /// The ultimatum encounter panel: its choice widgets and, in each, the modifier row with
+        /// its id, row id, name and description, the greyed flag, and the panel's accept button.
+        /// </summary>
+        internal const int UltimatumPanel = 0x6A8, ChoiceList = 0x2B0, ChoiceRow = 0x260, ChoiceGray = 0x26C, UltimatumAccept = 0x2C8;
+        internal const int RowId = 0x00, RowModifierId = 0x08, RowName = 0x10, RowDescription = 0x18;
     }
 
     /// <summary>

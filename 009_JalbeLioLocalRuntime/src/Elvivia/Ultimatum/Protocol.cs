@@ -22,9 +22,23 @@ internal sealed record Hover(bool Known, string Kind, long? Widget, long? Item, 
 /// </summary>
 internal sealed record Snapshot(DateTimeOffset Captured, long GameGlobal, string Area, InventoryUiSnapshot Inventory, VendorUiSnapshot Vendor, Hover Hover)
 {
+    /// <summary>
+    /// The encounter panel's choices, when the panel was read.
+    /// </summary>
+    internal Encounter? Encounter { get; init; }
     internal long ReadMs { get; init; }
     internal int MemoryReads { get; init; }
 }
+
+/// <summary>
+/// One offered ultimatum modifier: its ids and texts, whether it is greyed out, where it is drawn.
+/// </summary>
+internal sealed record EncounterChoice(string Id, string RowId, string Name, string Description, bool Gray, VendorUiBounds Bounds);
+
+/// <summary>
+/// The ultimatum encounter panel: open or not, its choices and its accept button.
+/// </summary>
+internal sealed record Encounter(bool Open, IReadOnlyList<EncounterChoice> Choices, VendorUiBounds? Accept);
 
 /// <summary>
 /// A read that gives no snapshot; Retryable marks a moment of change that a new read may pass.
@@ -112,6 +126,17 @@ internal static class Protocol
         Section("Hover");
         Key("Known", hover.Known ? "1" : "0"); Key("Kind", hover.Kind); Key("Item", hover.Item); Key("Widget", hover.Widget);
         Key("X", F(hover.X)); Key("Y", F(hover.Y)); Key("W", F(hover.W)); Key("H", F(hover.H)); Key("Reason", hover.Reason);
+        if (snapshot.Encounter is not Encounter encounter) return text.ToString();
+        Section("Encounter");
+        Key("Open", encounter.Open ? "1" : "0"); Key("Count", encounter.Choices.Count);
+        if (encounter.Accept is VendorUiBounds button) { Key("X", F(button.ClientX)); Key("Y", F(button.ClientY)); Key("W", F(button.Width)); Key("H", F(button.Height)); }
+        for (int i = 0; i < encounter.Choices.Count; i++)
+        {
+            var c = encounter.Choices[i];
+            Section("Choice" + (i + 1));
+            Key("Id", c.Id); Key("RowId", c.RowId); Key("Name", c.Name); Key("Desc", c.Description); Key("Gray", c.Gray ? "1" : "0");
+            Key("X", F(c.Bounds.ClientX)); Key("Y", F(c.Bounds.ClientY)); Key("W", F(c.Bounds.Width)); Key("H", F(c.Bounds.Height));
+        }
         return text.ToString();
     }
 

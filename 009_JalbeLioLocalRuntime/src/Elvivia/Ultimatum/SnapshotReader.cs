@@ -54,11 +54,12 @@ internal sealed class SnapshotReader
             new VendorUiProjection(projection?.CameraWidth ?? 0, projection?.CameraHeight ?? 0, projection?.UiScale ?? 0), confirmation,
             null, null, null, null, true, null, new List<string>())
             { OfferedItems = offers, RewardItems = rewards, OfferItemsComplete = offers != null, RewardItemsComplete = rewards != null };
+        var encounter = reader.Encounter(ui, projection?.UiScale ?? 1);
         var secondHover = reader.Hovered(ui);
         var hover = SnapshotComparison.ResolveStableHover(firstHover.Widget, firstHover.Item, secondHover.Widget, secondHover.Item, inventory, vendor);
         // Any watched identity byte that changed during the pass makes the whole snapshot retryable.
         if (!reader.pass.Stable()) throw new SnapshotReadException("snapshot_unstable", true, "介面正在更新。");
-        return new Snapshot(captured, global, world.AreaId, inventory, vendor, hover) { ReadMs = watch.ElapsedMilliseconds, MemoryReads = counting.Calls };
+        return new Snapshot(captured, global, world.AreaId, inventory, vendor, hover) { Encounter = encounter, ReadMs = watch.ElapsedMilliseconds, MemoryReads = counting.Calls };
     }
 
     private byte[]? Raw(long? address, int offset, int count, bool watch = true) =>
@@ -103,6 +104,26 @@ internal sealed class SnapshotReader
         for (long slot = begin; slot < end; slot += 8)
             if (Pointer(slot, 0) is long widget) widgets.Add(widget); else return null;
         return widgets;
+    }
+
+    /// <summary>
+    /// The encounter panel's choices; null when a choice cannot be read whole.
+    /// </summary>
+    private Encounter? Encounter(long ui, float scale)
+    {
+        var (panel, open) = Panel(ui, Ui.UltimatumPanel);
+        if (!open) return new Encounter(false, new List<EncounterChoice>(), null);
+        if (Widgets(Pointer(panel, Ui.ChoiceList)) is not List<long> widgets) return null;
+        var choices = new List<EncounterChoice>();
+        foreach (var widget in widgets)
+        {
+            var row = Pointer(widget, Ui.ChoiceRow);
+            if (row == null || Bounds(widget, scale) is not VendorUiBounds bounds) return null;
+            choices.Add(new EncounterChoice(Text(row, Ui.RowModifierId) ?? "", Text(row, Ui.RowId) ?? "", Text(row, Ui.RowName) ?? "",
+                Text(row, Ui.RowDescription) ?? "", Byte(widget, Ui.ChoiceGray) is byte gray && gray != 0, bounds));
+        }
+        var accept = Pointer(panel, Ui.UltimatumAccept);
+        return new Encounter(true, choices, accept is long a ? Bounds(a, scale) : null);
     }
 
     private List<InventoryUiTarget>? Grid(long? grid, float scale)
