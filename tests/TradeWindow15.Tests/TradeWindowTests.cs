@@ -24,7 +24,7 @@ public class TradeWindowTests
     [Fact]
     public void PriceCheckWindowFollowsRequestsAndItsParent()
     {
-        var stub = Process.Start(new ProcessStartInfo("python3", "\"" + Path.GetFullPath(Path.Combine(BaseDir, "../../../../stubs/trade-leagues/server.py")) + "\" 0")
+        var stub = Process.Start(new ProcessStartInfo("python3", "\"" + Path.GetFullPath(Path.Combine(BaseDir, "../../../../stubs/server.py")) + "\" 0")
             { UseShellExecute = false, RedirectStandardOutput = true });
         var parent = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false });
         string request = Path.Combine(Path.GetTempPath(), "elvivia-trade-" + Guid.NewGuid().ToString("N") + ".txt");

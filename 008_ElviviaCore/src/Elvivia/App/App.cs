@@ -17,15 +17,14 @@ namespace Elvivia
             ShutdownMode = ShutdownMode.OnMainWindowClose;
         }
 
-        /// <summary>
-        /// The update helper switch is handled before anything else; then the startup gate; then the
-        /// engine, input hook and window, and the healthy-start acknowledgement.
-        /// </summary>
         [STAThread]
-        public static int Main(string[] args)
+        public static int Main(string[] args) => Elvivia.Startup.Run(args, RunWindow);
+
+        /// <summary>
+        /// The engine, input hook and window, and the healthy-start acknowledgement.
+        /// </summary>
+        static int RunWindow()
         {
-            if (Updater.TryHandleHelper(args, out int exitCode)) return exitCode;
-            if (!Updater.RunStartupGate()) return 0;
             var app = new App();
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             var engine = new Engine(Path.Combine(baseDir, "ElviviaApp.ini"), baseDir, false);
@@ -34,6 +33,23 @@ namespace Elvivia
             Updater.AcknowledgeHealthyStartup(() => { if (app.FindResource("Card") == null) throw new InvalidDataException("介面資源不完整。"); });
             try { return app.Run(window); }
             finally { engine.Shutdown(); }
+        }
+    }
+}
+
+namespace Elvivia
+{
+    internal static class Startup
+    {
+        /// <summary>
+        /// The update helper switch is handled before anything else, then the startup gate, and
+        /// only then the window starts.
+        /// </summary>
+        internal static int Run(string[] args, Func<int> start)
+        {
+            if (Updater.TryHandleHelper(args, out int exitCode)) return exitCode;
+            if (!Updater.RunStartupGate()) return 0;
+            return start();
         }
     }
 }
