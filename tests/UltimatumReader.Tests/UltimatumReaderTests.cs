@@ -64,8 +64,10 @@ public class UltimatumReaderTests : IDisposable
             Assert.Contains("Reason=Stop requested", Worker);
 
             File.Delete(Path.Combine(folder, "stop.flag"));
+            File.Delete(Path.Combine(folder, "3.ini"));
             run = Serve(parent);
-            Thread.Sleep(200);
+            // A new worker starts from no sequence, so it answers the standing request once it runs.
+            WaitFor(() => File.Exists(Path.Combine(folder, "3.ini")));
             parent.Kill();
             Assert.True(run.Wait(5000));
             Assert.Contains("Reason=Parent exited", Worker);
