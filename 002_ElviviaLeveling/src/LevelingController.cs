@@ -171,9 +171,9 @@ internal sealed class LevelingController {
         AreaId = s.AreaId;
         string mapped = Campaign.Acts.SelectMany(a => a.Steps).FirstOrDefault(st => st.AreaIds.Contains(AreaId, StringComparer.Ordinal))?.Area;
         AreaMessage = string.IsNullOrWhiteSpace(mapped) ? "目前區域未列入路線。" : "目前區域：" + mapped;
-        // Only a Current read advances visits and arrivals. Other kinds refresh the area text and
+        // Only a New read advances visits and arrivals. Other kinds refresh the area text and
         // then return null.
-        if (result.Kind != AreaReadKind.Current) return null;
+        if (result.Kind != AreaReadKind.New) return null;
         // A new process id or start time means a new game session. Visits and arrival keys start
         // over, so the first area of the new session counts as a change.
         if (gamePid != s.ProcessId || gameStarted != s.ProcessStartUtcTicks) {
