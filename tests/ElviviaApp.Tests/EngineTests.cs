@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Threading;
+using System.Text;
 using System.Threading.Tasks;
 using Elvivia.CloudLicense;
 using Elvivia.Core;
@@ -132,5 +133,39 @@ public class EngineTests
         Assert.Equal("雲端授權尚未驗證", LicenseStatus.Current().StatusText);
         Assert.Equal("月卡（到期 2027-01-01）；授權即將到期", new LicenseStatus { Name = "月卡", Type = "month", ExpiresDate = "2027-01-01", Warning = "授權即將到期" }.StatusText);
         Assert.Equal("終身使用", new LicenseStatus { Name = "終身使用", Type = "lifetime", ExpiresDate = "2099-01-01" }.StatusText);
+    }
+}
+
+public class ChatLogTests
+{
+    static System.Reflection.FieldInfo Field(string name) => typeof(Engine).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+
+    [Fact]
+    public void ChatKeywordsArmTheReplyOnlyForWholeMatchingMessages()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "elvivia-chat-" + Guid.NewGuid().ToString("N") + ".txt");
+        File.WriteAllText(path, "");
+        var engine = (Engine)FormatterServices.GetUninitializedObject(typeof(Engine));
+        engine.Keywords = Engine.ParseKeywords("送，有人要");
+        Field("<PlusEnabled>k__BackingField").SetValue(engine, true);
+        var check = typeof(Engine).GetMethod("CheckChatLog", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        try
+        {
+            using (var log = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            {
+                Field("chatLog").SetValue(engine, log);
+                string other = "2026/12/13 10:00:00 1 a [INFO Client 1] #Other: hello\n";
+                File.AppendAllText(path, other + "2026/12/13 10:00:01 1 a [INFO Client 1] #Trader: 免費送地圖");
+                check.Invoke(engine, null);
+                // Only the complete line is read; it has no keyword, and the unfinished one waits.
+                Assert.Null(Field("plusDelay").GetValue(engine));
+                Assert.Equal((long)Encoding.UTF8.GetByteCount(other), (long)Field("chatPos").GetValue(engine));
+                File.AppendAllText(path, "\n");
+                check.Invoke(engine, null);
+                Assert.NotNull(Field("plusDelay").GetValue(engine));
+                Assert.Equal(new FileInfo(path).Length, (long)Field("chatPos").GetValue(engine));
+            }
+        }
+        finally { File.Delete(path); }
     }
 }
