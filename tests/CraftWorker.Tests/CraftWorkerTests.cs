@@ -42,8 +42,10 @@ public class CraftWorkerTests : IDisposable
     {
         foreach (var mode in new[] { new[] { "--list", "1" }, new[] { "--diag", "1" }, new[] { "--stashall", "2", "--stop", Path.Combine(folder, "stop") },
             new[] { "--plan", Path.Combine(folder, "plan.txt"), "--stop", Path.Combine(folder, "stop") } })
+        foreach (var source in new[] { new string[0], new[] { "--currency-source", "backpack" } })
         {
-            Assert.Equal(1, Program.Run(mode.Concat(new[] { "--pid", "4321", "--started", "638000000000000000", "--currency-source", "stash", "--out", Out }).ToArray()));
+            // Engine.StashAll and Engine.AutoDiag pass no currency source: the default one is used.
+            Assert.Equal(1, Program.Run(mode.Concat(source).Concat(new[] { "--pid", "4321", "--started", "638000000000000000", "--out", Out }).ToArray()));
             Assert.Equal("error", Status(Out)["State"]);
             Assert.Equal("選定的 POE 已關閉或程序身分已變更。", Status(Out)["Message"]);
         }
@@ -157,7 +159,19 @@ public class CraftWorkerTests : IDisposable
         var rolled = Item(0, 0, "Metadata/Items/Maps/MapWorldsStrand", null, rarity: 2, mods: new[] { Mod("增加 35% 物品數量 / 增加 20% 物品稀有度"), Mod("增加 30% 物品數量", "suffix") });
         Assert.Equal(65, Runner.MapQuantity(rolled));
         Assert.True(Runner.Goal(map, rolled));
+        Assert.False(Runner.Goal(map, rolled with { Rarity = 1 }));
         Assert.False(Runner.Goal(map, rolled with { Mods = rolled.Mods.Append(Mod("怪物反射 18% 元素傷害")).ToList() }));
         Assert.Equal("前綴 T3 +85 最大生命；後綴 T3 +30% 冰冷抗性", Runner.Describe(met.Mods, new ModTextCache(Path.Combine(folder, "mods.tsv"))));
+    }
+
+    [Fact]
+    public void StashAllKeepsTheRightmostColumns()
+    {
+        var wide = Item(8, 0, "Metadata/Items/Armours/BodyArmours/BodyStr1", null, width: 2);
+        Assert.True(Runner.Stashable(wide, 2));
+        Assert.False(Runner.Stashable(wide, 3));
+        Assert.False(Runner.Stashable(wide with { GridX = 10 }, 2));
+        Assert.True(Runner.Stashable(wide with { GridX = 10 }, 0));
+        Assert.False(Runner.Stashable(Item(0, 0, "Metadata/Items/Rings/Ring1", null), 12));
     }
 }

@@ -67,7 +67,7 @@ namespace Elvivia.Craft
                 // Arguments are read in pairs, so a trailing "--currency-source" with no value
                 // would otherwise be dropped silently and the default source used.
                 if (args.Length % 2 != 0 && args[args.Length - 1] == "--currency-source") throw new InvalidDataException("缺少通貨來源。");
-                CurrencySource source = CraftCurrencyStock.ParseSource(opts.TryGetValue("--currency-source", out string value) ? value : null);
+                CurrencySource source = CraftCurrencyStock.ParseSource(opts.TryGetValue("--currency-source", out string value) ? value : "stash");
                 Native.SetThreadDpiAwarenessContext(new IntPtr(-4));
                 int pid;
                 long started;

@@ -49,7 +49,7 @@ internal sealed class Runner
     /// </summary>
     internal static bool Goal(Plan plan, CraftItem item)
     {
-        bool rarity = plan.Mode == "magic" ? item.Rarity == 1 : plan.Mode == "map" ? item.Rarity is 1 or 2 : item.Rarity == 2;
+        bool rarity = plan.Mode == "magic" ? item.Rarity == 1 : item.Rarity == 2;
         if (!rarity || plan.Bad.Any(rule => item.Mods.Any(rule.Matches))) return false;
         var positive = plan.Rules.Where(rule => item.Mods.Any(rule.Matches)).ToList();
         int need = plan.Rules.Count == 0 ? 0 : plan.Need <= 0 ? plan.Rules.Count : Math.Min(plan.Need, plan.Rules.Count);
@@ -149,7 +149,7 @@ internal sealed class Runner
     }
 
     /// <summary>
-    /// Moves every backpack item outside the first kept columns into the open stash with Ctrl+click.
+    /// Moves every backpack item outside the rightmost kept columns into the open stash with Ctrl+click.
     /// </summary>
     internal int StashAll(int columns)
     {
@@ -157,7 +157,7 @@ internal sealed class Runner
         try
         {
             var items = (game.CraftBackpack() ?? throw new InvalidOperationException("背包沒有開啟或無法讀取，請打開背包與倉庫。"))
-                .Where(i => i.GridX >= Math.Max(0, columns)).OrderBy(i => i.GridX).ThenBy(i => i.GridY).ToList();
+                .Where(i => Stashable(i, columns)).OrderBy(i => i.GridX).ThenBy(i => i.GridY).ToList();
             int moved = 0;
             foreach (var item in items)
             {
@@ -168,12 +168,18 @@ internal sealed class Runner
                 moved++;
                 Thread.Sleep(60);
             }
-            var left = game.CraftBackpack()?.Count(i => i.GridX >= Math.Max(0, columns));
+            var left = game.CraftBackpack()?.Count(i => Stashable(i, columns));
             return Finish("done", "已存入 " + moved + " 件物品" + (left > 0 ? "，背包仍有 " + left + " 件未存入（倉庫可能已滿）。" : "。"));
         }
         catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException) { return Finish("error", ex.Message); }
         finally { Release(); }
     }
+
+    /// <summary>
+    /// Whether an item lies wholly left of the rightmost kept columns of the 12-column backpack;
+    /// an item reaching into a kept column stays.
+    /// </summary>
+    internal static bool Stashable(CraftItem item, int columns) => item.GridX + item.Width <= 12 - Math.Min(12, Math.Max(0, columns));
 
     /// <summary>
     /// Fills mod texts from the cache, and copies the item's advanced text once when some are unknown.
