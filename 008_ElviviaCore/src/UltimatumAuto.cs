@@ -28,8 +28,14 @@ namespace Elvivia.Core
         /// </summary>
         public bool Acting { get; private set; }
         public string State { get; private set; } = "待命";
+        /// <summary>
+        /// The engine's game checks, asked for this action, and the click at a client point of the
+        /// game window; a test hands in its own, as no game runs there.
+        /// </summary>
+        internal Func<IntPtr, bool, bool> CanUseGame;
+        internal Func<IntPtr, double, double, Task> ClickAt;
 
-        public UltimatumAuto(Engine engine) { this.engine = engine; }
+        public UltimatumAuto(Engine engine) { this.engine = engine; CanUseGame = engine.CanUseGame; ClickAt = SendClick; }
 
         /// <summary>
         /// Starts the persistent reader for the connected game in its own work folder.
@@ -41,7 +47,7 @@ namespace Elvivia.Core
             if (!engine.ConnectionAllowsFeatures || target == null) return;
             string helper = Path.Combine(engine.BaseDir, "UltimatumReader.exe");
             if (!File.Exists(helper)) return;
-            session = Process.GetCurrentProcess().Id + "_" + Environment.TickCount + "_auto";
+            session = Process.GetCurrentProcess().Id + "_" + (Environment.TickCount & int.MaxValue) + "_" + new Random().Next(10000, 99999);
             dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ELVIVIA", "Ultimatum", "auto", session);
             Directory.CreateDirectory(dir);
             number = 0;
@@ -72,7 +78,7 @@ namespace Elvivia.Core
                     if (!engine.ConnectionAllowsFeatures) { Stop("遊戲連接已中斷，自動通牒已停止。", "待命"); break; }
                     if (engine.Hook != null && engine.Hook.IsDown(27)) { Stop("使用者按 Esc，自動通牒已停止。", "待命"); break; }
                     var snap = await ReadSnapshot();
-                    if (snap != null && Game.IsForeground(engine.Selected.Hwnd)) await Act(snap);
+                    if (snap != null && Game.IsForeground(engine.Selected.Hwnd)) await Act(snap, Ultimatum.SavedOrder(engine.Settings));
                     await Task.Delay(250);
                 }
             }
@@ -109,11 +115,11 @@ namespace Elvivia.Core
             return choices;
         }
 
-        private async Task Act(Snap snap)
+        internal async Task Act(Snap snap, List<string> order)
         {
             var choices = Choices(snap);
             if (choices.Count == 0) { lastChoice = ""; return; }
-            var best = Ultimatum.Choose(choices, Ultimatum.SavedOrder(engine.Settings));
+            var best = Ultimatum.Choose(choices, order);
             string key = string.Join("|", choices.Select(c => c.Id + ":" + c.Gray));
             // Each offer is answered once; a new set of choices is a new round.
             if (best == null || key == lastChoice) return;
@@ -136,12 +142,20 @@ namespace Elvivia.Core
         private async Task Click(Snap snap, string section)
         {
             var hwnd = engine.PoeHwnd;
-            if (!engine.CanUseGame(hwnd)) throw new InvalidOperationException("遊戲焦點或連接已改變。");
+            if (!CanUseGame(hwnd, true)) throw new InvalidOperationException("遊戲焦點或連接已改變。");
             double x = UltimatumTrade.N(snap, section, "X", 0, 20000), y = UltimatumTrade.N(snap, section, "Y", 0, 20000),
                 w = UltimatumTrade.N(snap, section, "W", 1, 2000), h = UltimatumTrade.N(snap, section, "H", 1, 2000);
+            await ClickAt(hwnd, x + w / 2, y + h / 2);
+        }
+
+        /// <summary>
+        /// Moves the cursor to a client point of the window and clicks once, behind the licence.
+        /// </summary>
+        private static async Task SendClick(IntPtr hwnd, double x, double y)
+        {
             var origin = new Win32.POINT();
             Win32.ClientToScreen(hwnd, ref origin);
-            Win32.SetCursorPos((int)Math.Round(origin.X + x + w / 2), (int)Math.Round(origin.Y + y + h / 2));
+            Win32.SetCursorPos((int)Math.Round(origin.X + x), (int)Math.Round(origin.Y + y));
             await Task.Delay(40);
             RuntimeLicense.Require();
             if (!Keys.MouseEvent(MouseButton.Left, true)) return;
@@ -154,6 +168,10 @@ namespace Elvivia.Core
         private async Task<Snap> ReadSnapshot()
         {
             if (worker == null || worker.HasExited) return null;
+            // The reader answers request numbers up to 10000 (Server.ParseSequence); a new session
+            // numbers from 1 again.
+            if (number >= 10000) ReaderStart();
+            if (worker == null) return null;
             number++;
             string path = Path.Combine(dir, number + ".ini"), request = Path.Combine(dir, "request.txt"), pending = request + ".new";
             File.WriteAllText(pending, number.ToString(CultureInfo.InvariantCulture), new UTF8Encoding(false));

@@ -1,7 +1,12 @@
 extern alias reader;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Threading.Tasks;
 using Elvivia.Core;
 using JalbeLio.LocalRuntime;
 using Xunit;
@@ -9,9 +14,12 @@ using Reader = reader::Elvivia.Ultimatum;
 
 public class UltimatumTests
 {
+    // Not a multiple of 128, so a double would not hold it.
+    const long Started = 638711232001234567;
+
     static UltimatumTrade.Snap Rendered()
     {
-        var options = new Reader.Options(4321, 638000000000000000, "/tmp/1.ini", "s_1");
+        var options = new Reader.Options(4321, Started, "/tmp/1.ini", "s_1");
         var inventory = new InventoryUiSnapshot(0x110000, true, true, true, 0x120000, null, false, 0, false, 0, true, 0x140000, false, 0, null, null,
             new InventoryUiProjection(1920, 1080, 1), new[] { new InventoryUiTarget(0x200000, 0x210000, 0x220000, 7, "Metadata/Items/Ultimatum/ItemisedTrial", 1, false, 2, 3, 1, 1, 0,
                 new InventoryUiBounds(1400, 700, 52.5f, 52.5f)) }, new string[0]) { CursorState = 0, InteractionBlocked = false };
@@ -33,6 +41,8 @@ public class UltimatumTests
     {
         var snap = Rendered();
         Assert.Equal("ready", UltimatumTrade.V(snap, "State", "Status"));
+        Assert.True(UltimatumTrade.Answers(snap, 4321, Started, "s_1"));
+        Assert.False(UltimatumTrade.Answers(snap, 4321, Started - 7, "s_1"));
         UltimatumTrade.RequireVendor(snap);
         // A run starts only with the offer and reward lists empty.
         Assert.Throws<InvalidOperationException>(() => UltimatumTrade.RequireVendor(snap, true));
@@ -61,6 +71,40 @@ public class UltimatumTests
         Assert.Equal("UnluckyCrits", Ultimatum.Choose(choices, Ultimatum.CompleteOrder(new string[0])).Id);
         Assert.Equal("ShieldingMonsters", Ultimatum.Choose(choices, Ultimatum.CompleteOrder(new[] { "ShieldingMonsters" })).Id);
         Assert.Empty(UltimatumAuto.Choices(UltimatumTrade.ParseIni("[Encounter]\r\nOpen=0\r\nCount=0\r\n")));
+    }
+
+    [Fact]
+    public void OpenEncounterIsAnsweredWithClicks()
+    {
+        var auto = new UltimatumAuto((Engine)FormatterServices.GetUninitializedObject(typeof(Engine)));
+        // As the engine's checks: an ultimatum action under way blocks every send but its own.
+        auto.CanUseGame = (hwnd, ultimatumAction) => ultimatumAction || !auto.Acting;
+        var clicks = new List<(double, double)>();
+        auto.ClickAt = (hwnd, x, y) => { Assert.True(auto.Acting); clicks.Add((x, y)); return Task.CompletedTask; };
+        auto.Act(Rendered(), Ultimatum.CompleteOrder(new string[0])).Wait();
+        // UnluckyCrits (third slot) and then the accept button, each at its centre.
+        Assert.Equal(new[] { (1090.0, 430.0), (960.0, 725.0) }, clicks);
+        Assert.False(auto.Acting);
+        auto.Act(Rendered(), Ultimatum.CompleteOrder(new string[0])).Wait();
+        Assert.Equal(2, clicks.Count);
+    }
+
+    [Fact]
+    public void ReaderSessionIsRenewedBeforeItsLimit()
+    {
+        var auto = new UltimatumAuto((Engine)FormatterServices.GetUninitializedObject(typeof(Engine)));
+        string dir = Path.Combine(Path.GetTempPath(), "elvivia-ult-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        void Set(string name, object value) => typeof(UltimatumAuto).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(auto, value);
+        var read = typeof(UltimatumAuto).GetMethod("ReadSnapshot", BindingFlags.Instance | BindingFlags.NonPublic);
+        Set("dir", dir); Set("worker", Process.GetCurrentProcess()); Set("number", 9999);
+        Assert.Null(((Task<UltimatumTrade.Snap>)read.Invoke(auto, null)).Result);
+        Assert.Equal("10000", File.ReadAllText(Path.Combine(dir, "request.txt")));
+        // The next request would pass the reader's limit: that session is stopped instead.
+        Assert.Null(((Task<UltimatumTrade.Snap>)read.Invoke(auto, null)).Result);
+        Assert.True(File.Exists(Path.Combine(dir, "stop.flag")));
+        Assert.Equal("10000", File.ReadAllText(Path.Combine(dir, "request.txt")));
+        Directory.Delete(dir, true);
     }
 
     [Fact]
