@@ -19,7 +19,10 @@ namespace Elvivia.Leveling
     /// </summary>
     internal static class PobImporter
     {
-        private const int XmlLimit = 4 * 1024 * 1024;
+        /// <summary>
+        /// A decoded export code is held to the size of a PoB XML file that PobDialog.ReadFile accepts.
+        /// </summary>
+        private const int XmlLimit = 6 * 1024 * 1024;
         private static readonly Regex PobbLink = new Regex(@"^https://pobb\.in/([A-Za-z0-9_-]{1,64})/?$", RegexOptions.CultureInvariant);
 
         /// <summary>
@@ -75,7 +78,6 @@ namespace Elvivia.Leveling
         /// </summary>
         internal static PobBuild Parse(string xml)
         {
-            if (xml == null || xml.Length > XmlLimit) throw new InvalidDataException("PoB 資料過大。");
             XDocument document;
             try { document = XDocument.Load(XmlReader.Create(new StringReader(xml), new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null })); }
             catch (XmlException) { throw new InvalidDataException("PoB XML 格式無效。"); }

@@ -20,10 +20,10 @@ public class LevelingTests : IDisposable
     /// <summary>
     /// The state record as the main window's Tools.BuildState writes it.
     /// </summary>
-    string State(long sequence, string area, string status = "ready", string session = "s1", long age = 0) =>
+    string State(long sequence, string area, string status = "ready", string session = "s1", long age = 0, int hideout = 0) =>
         "[State]\r\nProtocol=1\r\nSession=" + session + "\r\nParentProcessId=99\r\nSequence=" + sequence + "\r\nUpdatedUtcTicks=" + (now.UtcTicks - age) +
         "\r\nStatus=" + status + "\r\nProcessId=" + (status == "ready" ? 4321 : 0) + "\r\nProcessStartUtcTicks=" + (status == "ready" ? 638000000000000000 : 0) +
-        "\r\nAreaId=" + area + "\r\nIsHideout=0\r\n";
+        "\r\nAreaId=" + area + "\r\nIsHideout=" + hideout + "\r\n";
 
     [Fact]
     public void RouteFollowsTheStateFileAndSurvivesARestart()
@@ -86,6 +86,17 @@ public class LevelingTests : IDisposable
         Assert.Equal(new[] { "\"^(烈焰衝刺)$\"" }, PobGemGuide.VendorPatterns(vendor, "奈莎"));
         Assert.Equal("Witch", Controller().ImportedPob.ClassName);
 
+        // Every class gets its starting gems from the beach.
+        var templar = PobImporter.Parse(Build.Replace("Witch", "Templar").Replace("Arcane Surge", "Elemental Proliferation").Replace("Fireball\" gemId=\"Metadata/Items/Gems/SkillGemFireball", "Glacial Hammer"));
+        controller.SetPob(templar, 2);
+        Assert.Equal("起始海灘可取得「冰霜之錘」\n海灘寶箱可取得「元素擴散」", controller.PobHint(controller.Campaign.Acts[0].Steps[1]));
+
+        // A PoB XML file up to the dialog's 6 MB imports; a larger one is refused unread.
+        string file = Path.Combine(folder, "build.xml");
+        File.WriteAllText(file, Build.Replace("<Build ", "<!--" + new string('x', 5 * 1024 * 1024) + "--><Build "));
+        Assert.Equal("Witch", PobDialog.ReadFile(file).ClassName);
+        File.WriteAllText(file, Build.Replace("<Build ", "<!--" + new string('x', 6 * 1024 * 1024) + "--><Build "));
+        Assert.Equal("PoB XML 檔案超過 6 MB。", Assert.Throws<InvalidDataException>(() => PobDialog.ReadFile(file)).Message);
         Assert.Throws<InvalidDataException>(() => PobImporter.Parse("<Other />"));
         Assert.Throws<InvalidDataException>(() => PobImporter.Decode("not base64!"));
         Assert.Throws<AggregateException>(() => PobImporter.ImportAsync("", CancellationToken.None).Result);
@@ -161,6 +172,24 @@ public class LevelingTests : IDisposable
         Assert.Single(Directory.GetFiles(Path.Combine(folder, "store", "backups")));
         File.WriteAllText(Path.Combine(folder, "store", "progress.json"), "{\"schema\":2}");
         Assert.StartsWith("儲存進度無法讀取", Controller().LastError);
+    }
+
+    [Fact]
+    public void VendorHotkeyOnlyWhereVendorsAre()
+    {
+        string state = Path.Combine(folder, "state.ini");
+        var reader = new AreaSnapshotReader(state, 99, "s1");
+        var controller = Controller();
+        long sequence = 0;
+        bool Vendor(string area, int hideout = 0) { File.WriteAllText(state, State(++sequence, area, hideout: hideout)); controller.ApplyArea(reader.Read(now)); return controller.VendorHotkeyArea; }
+        Assert.True(Vendor("1_1_town"));
+        Assert.False(Vendor("1_1_2"));
+        Assert.True(Vendor("1_3_17_1"));
+        Assert.True(Vendor("HideoutGrand", 1));
+        Assert.False(Vendor("HideoutGrand"));
+        File.WriteAllText(state, State(++sequence, "1_1_town", "disconnected"));
+        controller.ApplyArea(reader.Read(now));
+        Assert.False(controller.VendorHotkeyArea);
     }
 
     [Fact]
