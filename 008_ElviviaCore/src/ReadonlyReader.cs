@@ -87,7 +87,8 @@ public sealed class ReadonlyReader
     /// </summary>
     public static AreaDecision ValidateArea(Dictionary<string, string> values, uint pid, long started, long nowTicks)
     {
-        long.TryParse(Value(values, "UpdatedUtcTicks"), NumberStyles.None, CultureInfo.InvariantCulture, out long updated);
+        // The age is that of the last game read: the reader republishes an unchanged record while a read hangs.
+        long.TryParse(Value(values, "ObservedUtcTicks"), NumberStyles.None, CultureInfo.InvariantCulture, out long updated);
         string area = Value(values, "AreaId"), reason;
         if (Value(values, "ProcessId") != pid.ToString(CultureInfo.InvariantCulture) || Value(values, "ProcessStartUtcTicks") != started.ToString(CultureInfo.InvariantCulture))
             reason = "唯讀資料不屬於指定的 POE";

@@ -92,12 +92,14 @@ public class EngineTests
     [Fact]
     public void ReaderRecordsDecideTheArea()
     {
-        var values = new Dictionary<string, string> { ["Status"] = "ready", ["ProcessId"] = "4321", ["ProcessStartUtcTicks"] = "77", ["UpdatedUtcTicks"] = "1000000000", ["AreaId"] = "HideoutGrand", ["IsHideout"] = "1" };
+        var values = new Dictionary<string, string> { ["Status"] = "ready", ["ProcessId"] = "4321", ["ProcessStartUtcTicks"] = "77", ["UpdatedUtcTicks"] = "1000000000", ["ObservedUtcTicks"] = "1000000000", ["AreaId"] = "HideoutGrand", ["IsHideout"] = "1" };
         var known = ReadonlyReader.ValidateArea(values, 4321, 77, 1000000000 + 10000000);
         Assert.True(known.Known && known.Allow);
         Assert.Equal("HideoutGrand", known.Area);
         Assert.False(ReadonlyReader.ValidateArea(values, 4321, 78, 1000000000).Known);
         Assert.False(ReadonlyReader.ValidateArea(values, 4321, 77, 1000000000 + 30000000).Known);
+        // A hung read: republished just now, but the game was last read 3 s ago.
+        Assert.False(ReadonlyReader.ValidateArea(new Dictionary<string, string>(values) { ["UpdatedUtcTicks"] = "1030000000" }, 4321, 77, 1000000000 + 30000000).Known);
         Assert.False(ReadonlyReader.ValidateArea(new Dictionary<string, string>(values) { ["Status"] = "unverified" }, 4321, 77, 1000000000).Known);
     }
 

@@ -71,6 +71,12 @@ public class UltimatumTests
         Assert.Equal("UnluckyCrits", Ultimatum.Choose(choices, Ultimatum.CompleteOrder(new string[0])).Id);
         Assert.Equal("ShieldingMonsters", Ultimatum.Choose(choices, Ultimatum.CompleteOrder(new[] { "ShieldingMonsters" })).Id);
         Assert.Empty(UltimatumAuto.Choices(UltimatumTrade.ParseIni("[Encounter]\r\nOpen=0\r\nCount=0\r\n")));
+        // The page saves its whole order joined by commas, and SavedOrder completes what it reads.
+        var reordered = Enumerable.Reverse(Ultimatum.CompleteOrder(new string[0])).ToList();
+        Assert.Equal(reordered, Ultimatum.CompleteOrder(string.Join(",", reordered).Split(',')));
+        // The five-for-one page saves the typed keywords as one "|" line.
+        var typed = Ultimatum.RewardKeywords("魔血\r\n卡蘭德 | 魔血");
+        Assert.Equal(new[] { "魔血", "卡蘭德" }, Ultimatum.RewardKeywords(string.Join("|", typed)));
     }
 
     [Fact]

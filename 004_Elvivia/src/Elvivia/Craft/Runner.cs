@@ -121,6 +121,8 @@ internal sealed class Runner
             status.Set("Item", Describe(item.Mods, cache)); status.Flush();
             // Step mode uses at most one orb per run.
             var decision = Decide(plan, item, used, StopRequested(), ParentAlive()) ?? (plan.Step && used > 0 ? "max" : null);
+            // Attempts is what the craft page records in its history for a met item.
+            if (decision == "met") { status.Set("Attempts", used.ToString(CultureInfo.InvariantCulture)); status.Flush(); }
             if (decision != null) return decision;
             var currency = NextCurrency(plan, item);
             var stack = CraftCurrencyStock.Read(plan.CurrencySource, game.CraftStashCurrency, () => items).FirstOrDefault(c => c.Metadata == currency)
