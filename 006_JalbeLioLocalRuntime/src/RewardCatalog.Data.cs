@@ -328,7 +328,8 @@ namespace JalbeLio.LocalRuntime
         /// tables always resolves to the Primary value: "Alexaxe" gives "開膛斧" and "SantonisFaith"
         /// gives "破碎信念", never the values listed here. Some keys include a folder, like
         /// "HarbingerShards/Shard1". A path ".../HarbingerShards/Shard1.dds" matches both that key
-        /// and the bare "Shard1", and which name comes back then follows enumeration order. A key
+        /// and the bare Primary "Shard1"; the keys with a folder are tried before Primary, so the
+        /// folder's name comes back. A key
         /// repeated inside this initializer makes Add throw while the type initializes, and every
         /// later use of RewardCatalog then fails with TypeInitializationException.
         /// </summary>
@@ -1097,7 +1098,8 @@ namespace JalbeLio.LocalRuntime
         /// <summary>
         /// Maps an art resource path such as "Art/2DItems/Belts/Headhunter.dds", or a bare stem
         /// such as "Headhunter", to a display name; both examples give "獵首". The steps run in a
-        /// fixed order: excluded folders, Primary, Secondary, then prefix fallbacks. The first hit
+        /// fixed order: excluded folders, Secondary keys with a folder, Primary, Secondary, then
+        /// prefix fallbacks. The first hit
         /// returns, so moving a step changes which name wins for paths that match more than one
         /// step.
         /// </summary>
@@ -1113,6 +1115,17 @@ namespace JalbeLio.LocalRuntime
                 || resourcePath.StartsWith("Art/2DItems/Currency/Heist/", StringComparison.Ordinal))
             {
                 return "";
+            }
+
+            // A key with a folder, such as "HarbingerShards/Shard1", names its file more closely
+            // than the bare stem "Shard1" in Primary, which the same path also ends with.
+            foreach (KeyValuePair<string, string> pair in UniqueArtSecondary)
+            {
+                if (pair.Key.IndexOf('/') >= 0 &&
+                    resourcePath.EndsWith("/" + pair.Key + ".dds", System.StringComparison.OrdinalIgnoreCase))
+                {
+                    return pair.Value;
+                }
             }
 
             // Returns on the first pair that matches, so when a path matches two keys the result

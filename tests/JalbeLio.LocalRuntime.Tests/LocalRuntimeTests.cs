@@ -121,6 +121,10 @@ public class LocalRuntimeTests
         Assert.Equal("", RewardCatalog.LookupUniqueArt("Art/2DItems/Maps/UniqueMap1.dds"));
         Assert.Equal("", RewardCatalog.LookupUniqueArt(null));
         Assert.Equal("", RewardCatalog.LookupUniqueArt("Art/2DItems/Unknown/Nothing.dds"));
+        // A key with a folder wins over the bare stem that the same path ends with.
+        Assert.Equal("第一暴虐碎片", RewardCatalog.LookupUniqueArt("Art/2DItems/Currency/HarbingerShards/Shard1.dds"));
+        Assert.Equal("第二象限碎片", RewardCatalog.LookupUniqueArt("Art/2DItems/Currency/Shards/Shard2.dds"));
+        Assert.Equal("第三風暴碎片", RewardCatalog.LookupUniqueArt("Art/2DItems/Currency/Shard3.dds"));
         Assert.Equal("卡蘭德的魔鏡", RewardCatalog.LookupMetadata("Metadata/Items/Currency/CurrencyDuplicate@2"));
         Assert.Equal("", RewardCatalog.LookupMetadata("metadata/items/currency/currencyduplicate"));
         Assert.Equal("", RewardCatalog.LookupMetadata(""));
