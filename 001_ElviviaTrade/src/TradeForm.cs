@@ -259,11 +259,14 @@ namespace Elvivia.Trade {
     browserError = null;
     installWebView.Visible = false;
     if (browser != null) {
-     try { content.Controls.Remove(browser.View); browser.Dispose(); } catch {}
+     try { content.Controls.Remove(browser.View); if (browserSession != null) browserSession.Dispose(); else browser.Dispose(); } catch {}
      browser = null;
     }
     browserSession = null;
     await InitializeBrowserAsync();
+    // A runtime still missing after the install fails this install: the install that the failed
+    // start asked for returned at once while this one ran, so the error and retry button come here.
+    if (!closed && browserError != null && IsWebView2Missing(browserError)) throw new InvalidOperationException(browserError);
     if (!closed && browserSession != null && browserSession.Ready) {
      NavigateResolved(true);
     }
@@ -272,6 +275,7 @@ namespace Elvivia.Trade {
     // The original browser error is restored so that NavigateResolved keeps routing to the message
     // or retry path.
     browserError = originalError;
+    installWebView.Visible = true;
     installWebView.Enabled = true;
     installWebView.Text = "重試安裝微軟組件";
     ShowMessage("內嵌瀏覽器無法使用：" + originalError + "\r\n\r\n" +
