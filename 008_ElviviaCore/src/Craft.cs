@@ -211,10 +211,10 @@ namespace Elvivia.Core
              .Append("\nUseTransmute=").Append(p.UseTransmute ? 1 : 0).Append("\nMode=").Append(p.Mode.StartsWith("essence:", StringComparison.Ordinal) ? "essence\nEssence=" + p.Mode.Substring(8) : p.Mode)
              .Append("\nShift=").Append(p.Shift ? 1 : 0).Append("\nMinQuant=").Append(p.MinQuant == "" ? "0" : p.MinQuant)
              .Append("\nNeedPrefix=").Append(p.NeedPrefix == "" ? "0" : p.NeedPrefix).Append("\nNeedSuffix=").Append(p.NeedSuffix == "" ? "0" : p.NeedSuffix).Append('\n');
-            // The signature is the history key. It covers the mode and every rule's text, bounds,
-            // tier and role in order, but not Need, MaxOrbs or targets.
+            // The signature is the history key. It covers the mode and every ticked rule's text,
+            // bounds, tier and role in order, but not Need, MaxOrbs or targets.
             string sig = p.Mode; int n = 0;
-            foreach (CraftRule r in p.Rules)
+            foreach (CraftRule r in p.Rules.Where(x => x.Enabled))
             {
                 string prefix = r.Bad ? "Bad" : "Rule";
                 string value = "S|" + r.Text + "|" + r.Min + "|" + r.Max + "|" + r.Tier + (r.Required ? "|R" : "");

@@ -112,7 +112,7 @@ public static class Ultimatum
     private static readonly Regex AnyHeader = new Regex("^(Item Class|物品種類|Rarity|稀有度)[:：]");
     private static readonly Regex Sacrifice = new Regex("^需求獻祭[:：]\\s*(?:x\\d+|\\s*)$",
         RegexOptions.Multiline);
-    private static readonly Regex Life = new Regex(@"^(\d+)%\s*(?:更多怪物生命|more\s+Monster\s+Life)$",
+    private static readonly Regex Life = new Regex(@"^([0-9]+)%\s*(?:更多怪物生命|more\s+Monster\s+Life)$",
         RegexOptions.IgnoreCase);
     private static readonly Regex LifeLoose = new Regex("more\\s+monster\\s+life", RegexOptions.IgnoreCase);
 
@@ -443,8 +443,8 @@ public static class Ultimatum
             int t = RewardTier(item.TrialRewardId);
             if (t >= 0) return t;
         }
-        // When neither source gives a tier, the item is treated as tier 0.
-        return 0;
+        // When neither source gives a tier, the tier is unknown (-1), never guessed as 0.
+        return -1;
     }
 
     /// 把記憶體讀到的結構組回物品文字；讀不到雕刻內容就回空字串。
@@ -474,6 +474,8 @@ public static class Ultimatum
         foreach (string mod in item.TrialMods.Split(','))
             if (mod != "") sb.Append('\n').Append(mod);
         int t = ItemTier(item);
+        // An unknown tier gives no text, so the item is refused rather than read as tier 0.
+        if (t < 0) return "";
         // Tier 0 writes no life line, which Classify reads as tier 0.
         if (t > 0) sb.Append('\n').Append(t).Append("% 更多怪物生命");
         return sb.ToString();

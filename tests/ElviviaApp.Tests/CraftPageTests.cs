@@ -22,6 +22,8 @@ public class CraftPageTests
         var (plan, signature) = Craft.BuildPlan(input);
         Assert.StartsWith("Targets=0,0;1,0\nCurrencySource=stash\nNeed=1\nMaxOrbs=50\nStep=0\nUseAug=0\nUseTransmute=0\nMode=essence\nEssence=CurrencyEssenceGreed4\nShift=1\n", plan);
         Assert.Contains("Bad", plan);
+        // The unticked rule is neither sent to the worker nor part of the history key.
+        Assert.DoesNotContain("火焰抗性", plan + signature);
         Assert.NotEqual(signature, Craft.BuildPlan(new Craft.PlanInput { Targets = "0,0;1,0", Mode = "rare", Rules = rules }).Signature);
         Assert.Throws<ArgumentException>(() => Craft.BuildPlan(new Craft.PlanInput { CurrencySource = "guild" }));
 

@@ -49,6 +49,8 @@ public class EngineTests
         Assert.Equal("", engine.ValidatePotion(row));
         Assert.Equal("藥水 1 的數值門檻請輸入 1 到 100%", engine.ValidatePotion(new FlaskRow { Slot = "1", Mode = 1, Unit = 1, Interval = "2", Threshold = "101" }));
         Assert.Equal("", engine.ValidatePotion(new FlaskRow { Slot = "3", Mode = 0, Unit = 0, Interval = "5", Threshold = "x" }));
+        // Full-width digits from a Chinese input method are refused, not parsed.
+        Assert.Equal("藥水 1 的數值門檻請輸入 1 到 100%", engine.ValidatePotion(new FlaskRow { Slot = "1", Mode = 1, Unit = 1, Interval = "2", Threshold = "６０" }));
         Assert.Equal("藥水 2 的間隔／冷卻請輸入 0.1 到 3600 秒", engine.ValidatePotion(new FlaskRow { Slot = "2", Mode = 0, Interval = "0.05" }));
         Assert.Equal(new[] { true, true, false, false, false }, new[] { "0.1", "3600", "3600.1", ".5", "-1" }.Select(Engine.ValidInterval));
         Assert.Equal("請先連接 POE，再開啟藥水", engine.SetPotion(row, true));

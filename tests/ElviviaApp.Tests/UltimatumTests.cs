@@ -120,6 +120,11 @@ public class UltimatumTests
         Assert.Equal(("eligible", 30), (Ultimatum.Classify(Text(30), new List<string>()).Reason, Ultimatum.Classify(Text(30), new List<string>()).Tier));
         Assert.Equal("protected", Ultimatum.Classify(Text(30, "魔血"), new List<string> { "魔血" }).Reason);
         Assert.Equal("unknown_tier", Ultimatum.Classify(Text(45), new List<string>()).Reason);
+        Assert.Equal("unknown_tier", Ultimatum.Classify(Text(30).Replace("30%", "３０%"), new List<string>()).Reason);
+        // Read from memory, the tier comes from the reward map; a reward it lacks gives no text.
+        UltItem Read(string rewardId) => new UltItem { TrialKnown = true, TrialSacrifice = "神聖石", TrialSacrificeCount = "1", TrialReward = "獎勵", TrialRewardId = rewardId };
+        Assert.Equal(70, Ultimatum.Classify(Ultimatum.MemoryText(Read("Unique2")), new List<string>()).Tier);
+        Assert.Equal("", Ultimatum.MemoryText(Read("NoSuchReward")));
         Assert.Equal("not_ultimatum", Ultimatum.Classify("稀有度: 通貨\n混沌石\n--------\n堆疊數量: 1/10", new List<string>()).Reason);
         var items = Enumerable.Range(0, 7).Select(i => new UltItem { Id = (70000 + i).ToString(), X = i * 50, Y = 10, Text = Text(120) }).ToList();
         items.Add(new UltItem { Id = "70000", X = 900, Y = 10, Text = Text(120) });
