@@ -162,6 +162,13 @@ public class CraftWorkerTests : IDisposable
         Assert.False(Runner.Goal(map, rolled with { Rarity = 1 }));
         Assert.False(Runner.Goal(map, rolled with { Mods = rolled.Mods.Append(Mod("怪物反射 18% 元素傷害")).ToList() }));
         Assert.Equal("前綴 T3 +85 最大生命；後綴 T3 +30% 冰冷抗性", Runner.Describe(met.Mods, new ModTextCache(Path.Combine(folder, "mods.tsv"))));
+
+        // A multi-line stop message stays one LogN entry of the status section.
+        var status = new Status(Out);
+        status.Log("無法複製物品詞綴\r\n已停止");
+        status.Flush();
+        Assert.Equal(3, File.ReadAllLines(Out).Length);
+        Assert.EndsWith(" 無法複製物品詞綴  已停止", Status(Out)["Log1"]);
     }
 
     [Fact]

@@ -34,7 +34,8 @@ namespace Elvivia.Craft
             {
                 Program.LogInfo(line, ""); // "" = 无额外 category (no extra category)
             }
-            log.Add(DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " " + line);
+            // Line breaks become spaces here too, so each entry stays on its own LogN line.
+            log.Add(DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " " + line.Replace("\r", " ").Replace("\n", " "));
             // Lines are added one at a time, so one removal keeps the oldest-first log at 200
             // lines.
             if (log.Count > 200) { log.RemoveAt(0); }
