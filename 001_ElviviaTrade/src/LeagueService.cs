@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 
 namespace Elvivia.Trade
 {
@@ -33,7 +34,7 @@ namespace Elvivia.Trade
                     AutomaticDecompression =
                         DecompressionMethods.GZip | DecompressionMethods.Deflate,
                 })
-                using (var client = new System.Net.Http.HttpClient(handler)
+                using (var client = new HttpClient(handler)
                 {
                     Timeout = TimeSpan.FromSeconds(10),
                 })
@@ -48,7 +49,7 @@ namespace Elvivia.Trade
                         if (response.StatusCode != HttpStatusCode.OK ||
                             response.Content.Headers.ContentType?.MediaType != "application/json")
                             throw new InvalidOperationException("官方聯盟資料目前無法取得（HTTP " +
-                                ((int)response.StatusCode).ToString(System.Globalization.CultureInfo.InvariantCulture) + "）。");
+                                ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture) + "）。");
                         using (var stream = await response.Content.ReadAsStreamAsync())
                         using (var bytes = new MemoryStream())
                         {
@@ -79,7 +80,7 @@ namespace Elvivia.Trade
             // come through FetchAsync.
             if (json.Length > 256 * 1024)
                 throw new InvalidDataException("聯盟資料過大。");
-            var serializer = new System.Web.Script.Serialization.JavaScriptSerializer {
+            var serializer = new JavaScriptSerializer {
                 MaxJsonLength = 256 * 1024,
                 RecursionLimit = 16,
             };

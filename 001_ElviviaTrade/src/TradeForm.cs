@@ -339,8 +339,7 @@ namespace Elvivia.Trade {
       ShowMessage("內嵌瀏覽器未啟動："+browserSession.Error+"\r\n可按「開啟預設瀏覽器」查看官方交易頁。");
      }
     };
-    string profile=WindowBehavior.ProfilePath;
-    await browserSession.InitializeAsync(profile,TimeSpan.FromSeconds(15));
+    await browserSession.InitializeAsync(WindowBehavior.ProfilePath,TimeSpan.FromSeconds(15));
     // Catches up on a search that was resolved while the browser was starting.
     if(!closed && browserSession.Ready) NavigateResolved(false);
    } catch(Exception e) {
@@ -358,7 +357,7 @@ namespace Elvivia.Trade {
    if(closed || resolved==null || !parentAlive()) return;
    try {
     // The URL is checked as an official search address before it is handed to the shell.
-    if(!TradeUrls.TrySearch(resolved.Url.AbsoluteUri,out _,out string problem))
+    if(!TradeUrls.TrySearch(resolved.Url.AbsoluteUri,out _,out _))
      throw new InvalidOperationException("網址未通過官方搜尋檢查。");
     // UseShellExecute is required for a URL to open in the default browser.
     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(resolved.Url.AbsoluteUri){UseShellExecute=true});

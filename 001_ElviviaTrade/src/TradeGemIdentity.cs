@@ -1,6 +1,3 @@
-using System;
-using System.Web.Script.Serialization;
-
 namespace Elvivia.Trade
 {
     // Identity of a gem to search; type, discriminator and display name are

@@ -77,7 +77,7 @@ internal static class TradeGemQuery {
             var path = "https://pathofexile.tw/trade/search"
                 + (original.League.Length == 0 ? "" : "/" + Uri.EscapeDataString(original.League))
                 + "?q=" + Uri.EscapeDataString(serializer.Serialize(root));
-            if (!TradeUrls.TrySearch(path, out var candidate, out var ignored)) {
+            if (!TradeUrls.TrySearch(path, out var candidate, out _)) {
                 return false;
             }
             // The label becomes the gem's display name rather than the text that was typed.

@@ -56,7 +56,7 @@ internal static class TradeNameFallback {
             var exactPath = "https://pathofexile.tw/trade/search" +
                 (original.League.Length == 0 ? "" : "/" + Uri.EscapeDataString(original.League)) +
                 "?q=" + Uri.EscapeDataString(serializer.Serialize(root));
-            if (!TradeUrls.TrySearch(exactPath, out var exactSearch, out var exactReason)) {
+            if (!TradeUrls.TrySearch(exactPath, out var exactSearch, out _)) {
                 return false;
             }
             search = exactSearch;
@@ -141,10 +141,10 @@ internal static class TradeNameFallback {
             var path = "https://pathofexile.tw/trade/search" +
                 (original.League.Length == 0 ? "" : "/" + Uri.EscapeDataString(original.League)) +
                 "?q=" + encoded;
-            if (!TradeUrls.TrySearch(path, out var simplefied, out var reason)) {
+            if (!TradeUrls.TrySearch(path, out var shortenedSearch, out _)) {
                 return false;
             }
-            search = simplefied;
+            search = shortenedSearch;
             shortenedName = replacement;
             return true;
         } catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException || ex is UriFormatException) {
