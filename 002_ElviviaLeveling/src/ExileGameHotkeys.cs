@@ -72,20 +72,20 @@ namespace Elvivia.Leveling
             // Keep one target sample for the whole polling cycle. The overlay
             // and middle-click may only operate while the PoE window is
             // foreground; a background game must not own either side effect.
-            var all = state.Sample(game, target, start, tab,
+            var sample = state.Sample(game, target, start, tab,
                 middle, pageKey && Modified(), controller.Settings.TabOverlayEnabled,
                 controller.Settings.VendorMiddleEnabled, pageUp, pageDown);
-            if (all.Item1)
+            if (sample.Shown)
             {
                 overlay ??= new ExileTabOverlay();
-                overlay.Refresh(controller, all.Item3);
+                overlay.Refresh(controller, sample.Scroll);
                 // Foreground is checked again because it may have changed since the start of the
                 // tick. The middle-click action below is guarded the same way.
                 if (GetForegroundWindow() == game) overlay.Reveal(game);
                 else overlay.Conceal();
             }
             else overlay?.Conceal();
-            if (all.Item2 && GetForegroundWindow() == game) onMiddleClick(game);
+            if (sample.MiddleClick && GetForegroundWindow() == game) onMiddleClick(game);
         }
 
         public void Dispose()
@@ -222,8 +222,7 @@ namespace Elvivia.Leveling
             route.Text = controller.SelectedAct.Title + " · " + step.Title;
             // Takes the first non-empty line of the step detail, skipping lines that start with
             // the passive-point marker.
-            string objective = System.Linq.Enumerable.FirstOrDefault(
-                System.Linq.Enumerable.Select(step.Detail.Split('\n'), s => s.Trim()),
+            string objective = step.Detail.Split('\n').Select(s => s.Trim()).FirstOrDefault(
                 s => s.Length > 0 && !s.StartsWith("【天賦點】", System.StringComparison.Ordinal));
             if (objective != null) route.Text += "\n" + objective;
             gems.Text = controller.PobHint(step);

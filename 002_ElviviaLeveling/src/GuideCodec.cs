@@ -292,8 +292,8 @@ namespace Elvivia.Leveling
                     if (!Fresh(lastSnapshot, now)) return Invalid("區域資料已過期；等待更新。"); return new AreaReadResult(AreaReadKind.Same, lastSnapshot, StateMessage(lastSnapshot));
                 }
                 string status = values["Status"]; if (status != "ready" && status != "unavailable" && status != "disconnected") return Invalid("區域狀態無效。");
-                // Only non-ready states may have an empty area, and line 215 then requires those
-                // states to be empty.
+                // Only non-ready states may have an empty area, and the check below then requires
+                // those states to be empty.
                 string area = values["AreaId"]; if (!ValidAreaId(area, status != "ready") || (values["IsHideout"] != "0" && values["IsHideout"] != "1")) return Invalid("區域識別資料無效。");
                 if (status == "ready" && (pid <= 0 || processStart <= 0 || updated <= 0)) return Invalid("區域程序身分尚未核實。");
                 if (status != "ready" && area.Length != 0) return Invalid("未核實狀態不得包含區域。");
@@ -372,7 +372,7 @@ namespace Elvivia.Leveling
     /// </summary>
     internal sealed class ExileHotkeyState {
         private IntPtr previousWindow; private int previousPid; private long previousStart; private bool previousTab, previousMiddle, previousPageUp, previousPageDown, tabOpen;
-        internal ValueTuple<bool, bool, int> Sample(IntPtr window, int gamePid, long gameStart, bool tab, bool middle, bool modified, bool tabEnabled, bool middleEnabled, bool pageUp = false, bool pageDown = false) {
+        internal (bool Shown, bool MiddleClick, int Scroll) Sample(IntPtr window, int gamePid, long gameStart, bool tab, bool middle, bool modified, bool tabEnabled, bool middleEnabled, bool pageUp = false, bool pageDown = false) {
             // Presses count only when the same game process, identified by PID and start time,
             // owns the same window, with no modifiers held. A window switch or a restarted game
             // resets edge detection.
@@ -386,7 +386,7 @@ namespace Elvivia.Leveling
             previousWindow = window; previousPid = gamePid; previousStart = gameStart; previousTab = tab; previousMiddle = middle; previousPageUp = pageUp; previousPageDown = pageDown;
             // Returns (overlay shown, middle click, scroll). Scroll is -1 for up, 1 for down and 0
             // otherwise. The overlay is reported closed when there is no game window.
-            return new ValueTuple<bool,bool,int>(tabOpen && window != IntPtr.Zero, middlePressed, scroll);
+            return (tabOpen && window != IntPtr.Zero, middlePressed, scroll);
         }
     }
 }

@@ -472,7 +472,7 @@ internal sealed class LevelingController {
         // State is updated only after the file write succeeds.
         ImportedPob = build; SelectedPobSet = set; hints = newHints;
         hintedCampaign = Campaign;
-        var changed = PobChanged; if (changed != null) changed();
+        PobChanged?.Invoke();
     }
 }
 

@@ -52,11 +52,11 @@ namespace Elvivia.Leveling
             string[] startingGems;
             if (!data.Starters.TryGetValue(className, out startingGems)) return result;
             var purchases = selectedSet.Groups.SelectMany(g => g.Gems).Select(Resolve)
-                .Where(g => g != null && !g.IsAlternate).Distinct().Cast<CatalogGem>().ToList();
+                .Where(g => g != null && !g.IsAlternate).Distinct().ToList();
             if (purchases.Count == 0) return result;
             var planned = new HashSet<string>(StringComparer.Ordinal);
-            var act1 = campaign.Acts.SelectMany(a => a.Steps);
-            foreach (var step in act1)
+            var steps = campaign.Acts.SelectMany(a => a.Steps);
+            foreach (var step in steps)
             {
                 var lines = new List<string>();
                 if (step.Id == "ex-d695-a01-l002")

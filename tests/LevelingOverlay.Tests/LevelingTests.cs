@@ -198,14 +198,14 @@ public class LevelingTests : IDisposable
         var state = new ExileHotkeyState();
         var game = new IntPtr(77);
         Assert.Equal((false, false, 0), state.Sample(game, 1, 2, true, false, false, true, true).ToTuple().ToValueTuple());
-        Assert.True(state.Sample(game, 1, 2, false, false, false, true, true).Item1 == false);
-        Assert.True(state.Sample(game, 1, 2, true, false, false, true, true).Item1);
-        Assert.Equal(1, state.Sample(game, 1, 2, false, false, false, true, true, false, true).Item3);
-        Assert.Equal(0, state.Sample(game, 1, 2, false, false, false, true, true, true, true).Item3);
-        Assert.True(state.Sample(game, 1, 2, false, true, false, true, true).Item2);
-        Assert.False(state.Sample(game, 1, 2, false, true, false, true, true).Item2);
-        Assert.False(state.Sample(game, 1, 2, false, false, true, true, true).Item2);
-        Assert.False(state.Sample(game, 1, 3, false, false, false, true, true).Item1);
-        Assert.False(state.Sample(IntPtr.Zero, 1, 3, true, false, false, true, true).Item1);
+        Assert.True(state.Sample(game, 1, 2, false, false, false, true, true).Shown == false);
+        Assert.True(state.Sample(game, 1, 2, true, false, false, true, true).Shown);
+        Assert.Equal(1, state.Sample(game, 1, 2, false, false, false, true, true, false, true).Scroll);
+        Assert.Equal(0, state.Sample(game, 1, 2, false, false, false, true, true, true, true).Scroll);
+        Assert.True(state.Sample(game, 1, 2, false, true, false, true, true).MiddleClick);
+        Assert.False(state.Sample(game, 1, 2, false, true, false, true, true).MiddleClick);
+        Assert.False(state.Sample(game, 1, 2, false, false, true, true, true).MiddleClick);
+        Assert.False(state.Sample(game, 1, 3, false, false, false, true, true).Shown);
+        Assert.False(state.Sample(IntPtr.Zero, 1, 3, true, false, false, true, true).Shown);
     }
 }
