@@ -24,7 +24,3 @@ internal sealed class AtomicStateWriter {
     }
   }
 }
-
-internal static class UtcTime {
-  internal static long UtcTicks(DateTimeOffset value) => value.UtcTicks;
-}

@@ -32,13 +32,13 @@ internal static class Program {
           return 0;
         }
         var candidate = LocalGameSession.ListCandidates().SingleOrDefault(x => x.ProcessId == options.Pid);
-        if(candidate is null || UtcTime.UtcTicks(candidate.CreatedAtUtc) != processTicks)
+        if(candidate is null || candidate.CreatedAtUtc.UtcTicks != processTicks)
           throw new InvalidOperationException("Selected POE identity is unavailable or changed");
         var session = LocalGameSession.OpenSelected(candidate);
         source = new GameWorldSource(session);
         // Checked again after opening, because the process may have been replaced between listing
         // and opening.
-        if(UtcTime.UtcTicks(session.Process.CreationTimeUtc) != processTicks)
+        if(session.Process.CreationTimeUtc.UtcTicks != processTicks)
           throw new InvalidOperationException("Selected POE identity changed");
         runner = new MonitorRunner();
         runner.Run(source, options.Pid, processTicks, state, writer.Write, parent.IsAlive, process.IsAlive,

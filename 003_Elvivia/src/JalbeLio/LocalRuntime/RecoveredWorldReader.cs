@@ -79,13 +79,13 @@ internal static class RecoveredWorldReader
         // id.
         if (!IsAreaId(id)) id = null;
         string? name = id == null ? null : reader.Unicode(reader.Pointer(area, 0x8, 2));
-        byte? town = id == null ? (byte?)null : reader.Byte(area, 0x14);
+        byte? town = id == null ? null : reader.Byte(area, 0x14);
         // Only raw 0 or 1 is accepted; e.g. 2 gives null rather than true.
         bool? isTown = town.HasValue && town.Value <= 1
-            ? (int)town.Value == 1
-            : (bool?)null;
+            ? town.Value == 1
+            : null;
         // Case-insensitive; "MapHideoutX" contains "maphideout" and yields false.
-        bool? isHideout = id == null ? (bool?)null
+        bool? isHideout = id == null ? null
             : id.IndexOf("hideout", StringComparison.OrdinalIgnoreCase) >= 0
                 && id.IndexOf("maphideout", StringComparison.OrdinalIgnoreCase) < 0;
         if (id == null) notes.Add("區域識別資料未通過字串檢查，未顯示區域分類。");
@@ -99,8 +99,8 @@ internal static class RecoveredWorldReader
         long? playerObject = reader.Pointer(player, 0x10, 8);
         long? playerRuntime = reader.Pointer(playerObject, 0x0, 8);
         byte[]? grid = reader.Bytes(playerRuntime, 0x294, 8);
-        int? x = grid == null ? (int?)null : BitConverter.ToInt32(grid, 0);
-        int? y = grid == null ? (int?)null : BitConverter.ToInt32(grid, 4);
+        int? x = grid == null ? null : BitConverter.ToInt32(grid, 0);
+        int? y = grid == null ? null : BitConverter.ToInt32(grid, 4);
         // Either coordinate outside ±1,000,000 (inclusive) clears both.
         if (!ValidGrid(x) || !ValidGrid(y))
         {
