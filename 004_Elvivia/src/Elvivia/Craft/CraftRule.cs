@@ -16,32 +16,32 @@ internal sealed record CraftRule(string Keyword, double? Min, double? Max, int? 
 
     internal static CraftRule? Parse(string line)
     {
-        static double? D(string s) => double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null;
+        static double? OptionalNumber(string s) => double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null;
         line = line.Trim();
         if (line.Length == 0) return null;
         // The pipe form is S|keyword|min|max|tier with an optional sixth field. A blank or
         // unparsable min or max becomes null. A tier of zero or less means no cap.
         if (!line.StartsWith("S|", StringComparison.Ordinal))
         {
-            var q = Syntax.Match(line);
-            if (!q.Success) return null;
-            var minimum = q.Groups["min"].Success
-                ? double.Parse(q.Groups["min"].Value, CultureInfo.InvariantCulture)
+            var match = Syntax.Match(line);
+            if (!match.Success) return null;
+            var minimum = match.Groups["min"].Success
+                ? double.Parse(match.Groups["min"].Value, CultureInfo.InvariantCulture)
                 : (double?)null;
-            int? tier = q.Groups["tier"].Success
-                ? int.Parse(q.Groups["tier"].Value, CultureInfo.InvariantCulture)
+            int? tier = match.Groups["tier"].Success
+                ? int.Parse(match.Groups["tier"].Value, CultureInfo.InvariantCulture)
                 : null;
-            var modText = q.Groups["kw"].Value.Trim();
-            return modText.Length == 0 ? null : new CraftRule(modText, minimum, null, tier, line);
+            var keyword = match.Groups["kw"].Value.Trim();
+            return keyword.Length == 0 ? null : new CraftRule(keyword, minimum, null, tier, line);
         }
-        var p = line.Split('|');
+        var fields = line.Split('|');
         // Rejects any other field count and an empty keyword. Required is set only when the sixth
         // field is exactly "R".
-        if (p.Length is not 5 and not 6 || p[1].Trim().Length == 0) return null;
-        var maxTier = int.TryParse(p[4].Trim(), NumberStyles.Integer,
+        if (fields.Length is not 5 and not 6 || fields[1].Trim().Length == 0) return null;
+        var maxTier = int.TryParse(fields[4].Trim(), NumberStyles.Integer,
             CultureInfo.InvariantCulture, out var parsedTier) && parsedTier > 0
             ? parsedTier : (int?)null;
-        return new CraftRule(p[1].Trim(), D(p[2]), D(p[3]), maxTier, line, p.Length == 6 && p[5].Trim() == "R");
+        return new CraftRule(fields[1].Trim(), OptionalNumber(fields[2]), OptionalNumber(fields[3]), maxTier, line, fields.Length == 6 && fields[5].Trim() == "R");
     }
 
     /// <summary>

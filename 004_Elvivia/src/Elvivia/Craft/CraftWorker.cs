@@ -108,8 +108,7 @@ namespace Elvivia.Craft
                         // A cache that cannot be written only costs a rescan next time.
                         try { Directory.CreateDirectory(Path.GetDirectoryName(cache)); File.WriteAllText(cache, wanted + game.CraftGlobal); } catch (IOException) { }
                     }
-                    string cacheDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ELVIVIA", "Craft");
-                    ModTextCache mods = new ModTextCache(Path.Combine(cacheDir, "mods.tsv"));
+                    ModTextCache mods = new ModTextCache(Path.Combine(dir, "mods.tsv"));
                     if (opts.ContainsKey("--list"))
                         return List(game, mods, status, source);
                     if (opts.ContainsKey("--diag"))
@@ -151,8 +150,8 @@ namespace Elvivia.Craft
                 object id;
                 if (!section.TryGetValue("id", out id) || !string.Equals(id as string, "explicit", StringComparison.Ordinal)) continue;
                 object entries;
-                if (!section.TryGetValue("entries", out entries) || !(entries is object[])) continue;
-                foreach (Dictionary<string, object> entry in ((object[])entries).OfType<Dictionary<string, object>>())
+                if (!section.TryGetValue("entries", out entries) || !(entries is object[] rows)) continue;
+                foreach (Dictionary<string, object> entry in rows.OfType<Dictionary<string, object>>())
                 {
                     if (entry.ContainsKey("option")) continue; // genuine option choices are not rollable mods
                     object raw;
@@ -178,15 +177,15 @@ namespace Elvivia.Craft
             Action<bool, string> Expect = (ok, name) => { n++; if (!ok) fails.Add(name); };
 
             // (部分) local-modifier tag must not break numeric matching.
-            Expect(fb("S|增加 #% 攻擊速度 (部分)|||", "增加 12% 攻擊速度", 3), "local (部分) tag");
-            Expect(fb("S|+# 命中值 (部分)|10||", "增加 16% 物理傷害 / +17 命中值", 3), "hybrid line with min");
-            Expect(!fb("S|+# 命中值 (部分)|20||", "增加 16% 物理傷害 / +17 命中值", 3), "hybrid below min");
-            Expect(fb("S|+#% 全域暴擊加成|15||2", "+19% 全域暴擊加成", 2), "tier within limit");
-            Expect(!fb("S|+#% 全域暴擊加成|15||2", "+19% 全域暴擊加成", 5), "tier above limit");
-            Expect(!fb("S|+# 最大生命|||", "附加 30 至 56 火焰傷害", 3), "unrelated stat");
-            Expect(fb("S|附加 # 至 # 火焰傷害 (部分)|25||", "附加 30 至 56 火焰傷害", 3), "two numbers, first checked");
-            Expect(fb("S|1 個附加天賦為嗜血|||", "1 個附加天賦為嗜血", 3), "cluster notable keyword");
-            Expect(!fb("S|增加 #% 攻擊速度|||", "增加 12% 施放速度", 3), "different stat same shape");
+            Expect(SuffixMatches("S|增加 #% 攻擊速度 (部分)|||", "增加 12% 攻擊速度", 3), "local (部分) tag");
+            Expect(SuffixMatches("S|+# 命中值 (部分)|10||", "增加 16% 物理傷害 / +17 命中值", 3), "hybrid line with min");
+            Expect(!SuffixMatches("S|+# 命中值 (部分)|20||", "增加 16% 物理傷害 / +17 命中值", 3), "hybrid below min");
+            Expect(SuffixMatches("S|+#% 全域暴擊加成|15||2", "+19% 全域暴擊加成", 2), "tier within limit");
+            Expect(!SuffixMatches("S|+#% 全域暴擊加成|15||2", "+19% 全域暴擊加成", 5), "tier above limit");
+            Expect(!SuffixMatches("S|+# 最大生命|||", "附加 30 至 56 火焰傷害", 3), "unrelated stat");
+            Expect(SuffixMatches("S|附加 # 至 # 火焰傷害 (部分)|25||", "附加 30 至 56 火焰傷害", 3), "two numbers, first checked");
+            Expect(SuffixMatches("S|1 個附加天賦為嗜血|||", "1 個附加天賦為嗜血", 3), "cluster notable keyword");
+            Expect(!SuffixMatches("S|增加 #% 攻擊速度|||", "增加 12% 施放速度", 3), "different stat same shape");
             // A sixth field of "R" marks the rule as required.
             Expect(CraftRule.Parse("S|+# 最大生命||||R").Required && !CraftRule.Parse("S|+# 最大生命||||").Required, "required flag");
 
@@ -199,11 +198,11 @@ namespace Elvivia.Craft
             string path = Path.Combine(Path.GetTempPath(), "elvivia-plan-test.txt");
             File.WriteAllText(path, "Mode=map\nTargets=0,0;1,0;2,0\nMaxOrbs=10\nMinQuant=60\nBad1=S|怪物反射 #% 元素傷害|||\nBad2=S|你無法回復或補償生命|||\n", new UTF8Encoding(false));
             Plan bp = Plan.Load(path);
-            Expect(bp.Mode == "map" && bp.Targets.Count == 3 && bp.Targets[2].Item1 == 2 && bp.Targets[2].Item2 == 0 && bp.Bad.Count == 2 && bp.Rules.Count == 0 && bp.MinQuant == 60, "map batch plan");
+            Expect(bp.Mode == "map" && bp.Targets.Count == 3 && bp.Targets[2].X == 2 && bp.Targets[2].Y == 0 && bp.Bad.Count == 2 && bp.Rules.Count == 0 && bp.MinQuant == 60, "map batch plan");
             Expect(bp.Bad[0].Matches(new ModText("X", "prefix", 0, "x", "怪物反射 18% 元素傷害")) && !bp.Bad[0].Matches(new ModText("X", "prefix", 0, "x", "怪物反射 18% 物理傷害")), "map bad mod match");
             File.WriteAllText(path, "Mode=essence\nGridX=3\nGridY=1\nEssence=CurrencyEssenceGreed4\nRule1=S|+# 最大生命|||\n", new UTF8Encoding(false));
             Plan sp = Plan.Load(path);
-            Expect(sp.Mode == "essence" && sp.Essence == "CurrencyEssenceGreed4" && sp.Targets.Count == 1 && sp.Targets[0].Item1 == 3 && sp.Targets[0].Item2 == 1, "essence single plan");
+            Expect(sp.Mode == "essence" && sp.Essence == "CurrencyEssenceGreed4" && sp.Targets.Count == 1 && sp.Targets[0].X == 3 && sp.Targets[0].Y == 1, "essence single plan");
             File.Delete(path);
 
             // The first line is "PASS" or "FAIL" with passed/total. Each failed check's name
@@ -281,11 +280,11 @@ namespace Elvivia.Craft
                 string[] kinds = { "/Weapons/", "/Armours/", "/Rings/", "/Amulets/", "/Belts/", "/Jewels/", "/Quivers/", "/Flasks/", "/Maps/" };
                 List<CraftItem> found = items.Where(i => i.Rarity >= 0 && kinds.Any(k => i.Metadata.Contains(k))).ToList();
                 status.Set("ItemCount", found.Count.ToString(CultureInfo.InvariantCulture));
-                for (int i2 = 0; i2 < found.Count; i2++)
+                for (int index = 0; index < found.Count; index++)
                 {
-                    CraftItem i = found[i2];
-                    status.Set(string.Format("Item{0}", i2 + 1),
-                        i.GridX + "," + i.GridY + "|" + i.Width + "x" + i.Height + "|" + i.Rarity + "|" + i.Metadata.Substring(i.Metadata.LastIndexOf('/') + 1) + "|" + Runner.Describe(i.Mods, cache));
+                    CraftItem item = found[index];
+                    status.Set(string.Format("Item{0}", index + 1),
+                        item.GridX + "," + item.GridY + "|" + item.Width + "x" + item.Height + "|" + item.Rarity + "|" + item.Metadata.Substring(item.Metadata.LastIndexOf('/') + 1) + "|" + Runner.Describe(item.Mods, cache));
                 }
             }
             status.Set("CurrencyCount", currency.Count.ToString(CultureInfo.InvariantCulture));
@@ -299,7 +298,7 @@ namespace Elvivia.Craft
         /// This wraps a text as a suffix of the given tier, so rule matching can be tested without
         /// a game.
         /// </summary>
-        internal static bool fb(string rule, string text, int tier = 3) { return CraftRule.Parse(rule).Matches(new ModText("X", "suffix", tier, "x", text)); }
+        internal static bool SuffixMatches(string rule, string text, int tier = 3) { return CraftRule.Parse(rule).Matches(new ModText("X", "suffix", tier, "x", text)); }
     }
 
     sealed class Plan
@@ -318,12 +317,12 @@ namespace Elvivia.Craft
         internal CurrencySource CurrencySource;
         internal List<CraftRule> Rules = new List<CraftRule>();
         internal List<CraftRule> Bad = new List<CraftRule>();
-        internal List<ValueTuple<int, int>> Targets = new List<ValueTuple<int, int>>();
+        internal List<(int X, int Y)> Targets = new List<(int X, int Y)>();
 
         internal static Plan Load(string path)
         {
             // A malformed number throws and fails the whole load. It is not skipped.
-            Func<string, int> I = s => int.Parse(s, CultureInfo.InvariantCulture);
+            Func<string, int> ParseInt = s => int.Parse(s, CultureInfo.InvariantCulture);
             Plan p = new Plan();
             int oldX = -1, oldY = -1;
             foreach (string line in File.ReadAllLines(path, Encoding.UTF8))
@@ -336,8 +335,8 @@ namespace Elvivia.Craft
                 switch (k)
                 {
                     case "CurrencySource": p.CurrencySource = CraftCurrencyStock.ParseSource(v); break;
-                    case "GridX": oldX = I(v); break;
-                    case "GridY": oldY = I(v); break;
+                    case "GridX": oldX = ParseInt(v); break;
+                    case "GridY": oldY = ParseInt(v); break;
                     case "Targets":
                         // Targets is "x,y;x,y". A pair without exactly two parts is skipped, but a
                         // non-numeric part throws.
@@ -345,14 +344,14 @@ namespace Elvivia.Craft
                         foreach (string pair in pairs)
                         {
                             string[] part = pair.Split(',');
-                            if (part.Length == 2) p.Targets.Add(ValueTuple.Create(I(part[0].Trim()), I(part[1].Trim())));
+                            if (part.Length == 2) p.Targets.Add((ParseInt(part[0].Trim()), ParseInt(part[1].Trim())));
                         }
                         break;
-                    case "Need": p.Need = I(v); break;
+                    case "Need": p.Need = ParseInt(v); break;
                     // MaxOrbs is clamped to 1..5000, MinQuant to 0..500 and NeedPrefix/NeedSuffix
                     // to 0..3.
-                    case "MaxOrbs": p.MaxOrbs = Math.Max(1, Math.Min(5000, I(v))); break;
-                    case "MinQuant": p.MinQuant = Math.Max(0, Math.Min(500, I(v))); break;
+                    case "MaxOrbs": p.MaxOrbs = Math.Max(1, Math.Min(5000, ParseInt(v))); break;
+                    case "MinQuant": p.MinQuant = Math.Max(0, Math.Min(500, ParseInt(v))); break;
                     case "Step": p.Step = v == "1"; break;
                     case "UseAug": p.UseAug = v == "1"; break;
                     case "UseTransmute": p.UseTransmute = v == "1"; break;
@@ -360,8 +359,8 @@ namespace Elvivia.Craft
                     // Any unrecognised mode becomes "magic".
                     case "Mode": p.Mode = v == "rare" || v == "map" || v == "essence" ? v : "magic"; break;
                     case "Essence": p.Essence = v; break;
-                    case "NeedPrefix": p.NeedPrefix = Math.Max(0, Math.Min(3, I(v))); break;
-                    case "NeedSuffix": p.NeedSuffix = Math.Max(0, Math.Min(3, I(v))); break;
+                    case "NeedPrefix": p.NeedPrefix = Math.Max(0, Math.Min(3, ParseInt(v))); break;
+                    case "NeedSuffix": p.NeedSuffix = Math.Max(0, Math.Min(3, ParseInt(v))); break;
                     default:
                         // Every key starting with "Rule" or "Bad" is added in file order. Rules
                         // that fail to parse are dropped.
@@ -380,7 +379,7 @@ namespace Elvivia.Craft
             }
             // GridX and GridY are used only when no Targets line produced a target, and only if
             // both are present.
-            if (p.Targets.Count == 0 && oldX >= 0 && oldY >= 0) p.Targets.Add(ValueTuple.Create(oldX, oldY)); // Version 1 compatibility
+            if (p.Targets.Count == 0 && oldX >= 0 && oldY >= 0) p.Targets.Add((oldX, oldY)); // Version 1 compatibility
             if (p.Targets.Count == 0) throw new InvalidDataException("請至少選擇一件要洗的物品。");
             // Map mode may have no target rules as long as it has a bad-mod list or a quantity
             // minimum.

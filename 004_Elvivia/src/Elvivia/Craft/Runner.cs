@@ -30,9 +30,9 @@ internal sealed class Runner
     private bool shiftDown;
     private string reason = "";
 
-    internal Runner(LocalGameSession game, int pid, ModTextCache mods, Status status, Plan plan, string stop, int parent)
+    internal Runner(LocalGameSession game, int pid, ModTextCache cache, Status status, Plan plan, string stop, int parent)
     {
-        this.game = game; this.pid = pid; cache = mods; this.status = status; this.plan = plan; this.stop = stop; this.parent = parent;
+        this.game = game; this.pid = pid; this.cache = cache; this.status = status; this.plan = plan; this.stop = stop; this.parent = parent;
     }
 
     /// <summary>

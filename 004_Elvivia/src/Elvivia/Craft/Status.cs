@@ -6,12 +6,11 @@ using System.Text;
 
 namespace Elvivia.Craft
 {
-    // 状态写入：把状态以「INI 区段格式」写到文件，里面是一份状态快照和最近的日志
-    // (writes the status in the INI section format, holding a snapshot and the recent log).
+    // Writes the status in the INI section format: a snapshot of the values and the recent log.
     internal sealed class Status
     {
         private readonly string path;
-        internal bool Mirror; // 把日志行镜像到程序日志 (mirrors log lines to the program log).
+        internal bool Mirror; // Mirrors log lines to the program log.
 
         private readonly Dictionary<string, string> values
             = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -26,13 +25,12 @@ namespace Elvivia.Craft
             values[key] = value.Replace("\r", " ").Replace("\n", " ");
         }
 
-        // 日志不写单独的文件, 而是塞进快照 LogCount / Log1.. 的区段里
-        // (logs travel inside the snapshot section rather than their own file)
+        // The log has no file of its own; it travels in the section as LogCount / Log1...
         internal void Log(string line)
         {
             if (Mirror)
             {
-                Program.LogInfo(line, ""); // "" = 无额外 category (no extra category)
+                Program.LogInfo(line);
             }
             // Line breaks become spaces here too, so each entry stays on its own LogN line.
             log.Add(DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " " + line.Replace("\r", " ").Replace("\n", " "));
