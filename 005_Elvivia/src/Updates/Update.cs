@@ -96,9 +96,9 @@ namespace Elvivia.Updates
         }
         internal static string Text(Dictionary<string, object> data, string key, int limit)
         {
-            object value; if (!data.TryGetValue(key, out value) || !(value is string) || ((string)value).Length == 0 || ((string)value).Length > limit)
+            if (!data.TryGetValue(key, out object value) || !(value is string text) || text.Length == 0 || text.Length > limit)
             { throw new InvalidDataException("資料欄位無效：" + key); }
-            return (string)value;
+            return text;
         }
         internal static long Number(Dictionary<string, object> data, string key)
         {
@@ -198,7 +198,7 @@ namespace Elvivia.Updates
                 var manifest = ReadManifest(job);
                 // Any mismatch returns quietly: the pending file may belong to another build or to
                 // a target at another path.
-                if (manifest.Sequence != 2026112510 || !EqualPath(target, UpdateManifest.Text(data, "target", 1024)) ||
+                if (manifest.Sequence != UpdateGateForm.Sequence || !EqualPath(target, UpdateManifest.Text(data, "target", 1024)) ||
                     UpdateManifest.HashFile(target) != manifest.Sha256) { return; }
                 // From here on the started program is the one this job installed, so failures are
                 // rethrown and not just logged; a crash here keeps healthy.json from being written
@@ -336,8 +336,8 @@ namespace Elvivia.Updates
         {
             string self = Executable;
             string jobDirectory = Path.GetDirectoryName(self);
-            // The helper must run as apply.exe inside a jobs folder named after its own token;
-            // line 302 then requires that folder to be the job path derived from the recorded
+            // The helper must run as apply.exe inside a jobs folder named after its own token; the
+            // check below then requires that folder to be the job path derived from the recorded
             // target.
             if (!string.Equals(Path.GetFileName(self), "apply.exe", StringComparison.OrdinalIgnoreCase) ||
                 Path.GetFileName(jobDirectory) != token)
@@ -354,13 +354,12 @@ namespace Elvivia.Updates
             if (originalHash != UpdateManifest.HashFile(self) || originalHash != UpdateManifest.HashFile(originalTarget))
             { throw new CryptographicException("原程式校驗不符。"); }
             var manifest = ReadManifest(jobDirectory);
-            if (manifest.Sequence <= 2026112510) { throw new InvalidDataException("拒絕降版更新。"); }
+            if (manifest.Sequence <= UpdateGateForm.Sequence) { throw new InvalidDataException("拒絕降版更新。"); }
             string stagingSource = Path.Combine(jobDirectory, "package.exe");
             VerifyPackage(stagingSource, manifest);
             using (var parent = Process.GetProcessById(parentPid))
             {
-                DateTime parentStart = parent.StartTime;
-                parentStart = parentStart.ToUniversalTime();
+                DateTime parentStart = parent.StartTime.ToUniversalTime();
                 // Pid plus start time in UTC ticks identifies the parent, so a pid later reused by
                 // an unrelated process is rejected; the main module must also be the recorded
                 // target.
