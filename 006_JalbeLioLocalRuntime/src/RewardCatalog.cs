@@ -1122,7 +1122,7 @@ namespace JalbeLio.LocalRuntime
             foreach (KeyValuePair<string, string> pair in UniqueArtSecondary)
             {
                 if (pair.Key.IndexOf('/') >= 0 &&
-                    resourcePath.EndsWith("/" + pair.Key + ".dds", System.StringComparison.OrdinalIgnoreCase))
+                    resourcePath.EndsWith("/" + pair.Key + ".dds", StringComparison.OrdinalIgnoreCase))
                 {
                     return pair.Value;
                 }
@@ -1139,8 +1139,8 @@ namespace JalbeLio.LocalRuntime
             // across both tables.
             foreach (KeyValuePair<string, string> pair in UniqueArtPrimary)
             {
-                if (resourcePath.EndsWith("/" + pair.Key + ".dds", System.StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(resourcePath, pair.Key, System.StringComparison.OrdinalIgnoreCase))
+                if (resourcePath.EndsWith("/" + pair.Key + ".dds", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(resourcePath, pair.Key, StringComparison.OrdinalIgnoreCase))
                 {
                     return pair.Value;
                 }
@@ -1150,8 +1150,8 @@ namespace JalbeLio.LocalRuntime
             // matched.
             foreach (KeyValuePair<string, string> pair in UniqueArtSecondary)
             {
-                if (resourcePath.EndsWith("/" + pair.Key + ".dds", System.StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(resourcePath, pair.Key, System.StringComparison.OrdinalIgnoreCase))
+                if (resourcePath.EndsWith("/" + pair.Key + ".dds", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(resourcePath, pair.Key, StringComparison.OrdinalIgnoreCase))
                 {
                     return pair.Value;
                 }
@@ -1162,36 +1162,36 @@ namespace JalbeLio.LocalRuntime
             // ends with "/InjectorBelt.dds" nor equals "InjectorBelt". ".../InjectorBelt2.dds" has
             // a different stem. Both return "魔血" here. Any longer stem that shares the prefix also
             // matches, so "Art/2DItems/Belts/HeadhunterX.dds" gives "獵首" at the next test.
-            if (resourcePath.StartsWith("Art/2DItems/Belts/InjectorBelt", System.StringComparison.OrdinalIgnoreCase))
+            if (resourcePath.StartsWith("Art/2DItems/Belts/InjectorBelt", StringComparison.OrdinalIgnoreCase))
             {
                 return "魔血";
             }
 
-            if (resourcePath.StartsWith("Art/2DItems/Belts/Headhunter", System.StringComparison.OrdinalIgnoreCase))
+            if (resourcePath.StartsWith("Art/2DItems/Belts/Headhunter", StringComparison.OrdinalIgnoreCase))
             {
                 return "獵首";
             }
 
             // Like the other fallbacks, this prefix test ignores case, unlike the folder exclusion
             // at the top.
-            if (resourcePath.StartsWith("Art/2DItems/Jewels/UnnaturalInstinct", System.StringComparison.OrdinalIgnoreCase))
+            if (resourcePath.StartsWith("Art/2DItems/Jewels/UnnaturalInstinct", StringComparison.OrdinalIgnoreCase))
             {
                 return "神感";
             }
 
-            if (resourcePath.StartsWith("Art/2DItems/Armours/Boots/RalakeshsImpatience", System.StringComparison.OrdinalIgnoreCase))
+            if (resourcePath.StartsWith("Art/2DItems/Armours/Boots/RalakeshsImpatience", StringComparison.OrdinalIgnoreCase))
             {
                 return "芮勒蓋許的急躁";
             }
 
             // Gives the same name as the Primary entry for this stem. The Secondary value for
             // "TwoHandMace2unique2" is not reached by this path either.
-            if (resourcePath.StartsWith("Art/2DItems/Weapons/TwoHandWeapons/TwoHandMaces/TwoHandMace2unique2", System.StringComparison.OrdinalIgnoreCase))
+            if (resourcePath.StartsWith("Art/2DItems/Weapons/TwoHandWeapons/TwoHandMaces/TwoHandMace2unique2", StringComparison.OrdinalIgnoreCase))
             {
                 return "爾奇的巨靈之錘";
             }
 
-            if (resourcePath.StartsWith("Art/2DItems/Armours/BodyArmours/ShockCloak", System.StringComparison.OrdinalIgnoreCase))
+            if (resourcePath.StartsWith("Art/2DItems/Armours/BodyArmours/ShockCloak", StringComparison.OrdinalIgnoreCase))
             {
                 return "多里亞尼之型";
             }
@@ -1199,7 +1199,7 @@ namespace JalbeLio.LocalRuntime
             // This is a whole-string comparison, so only the path without an extension matches.
             // "Art/2DItems/Rings/MirrorRing.dds" has already matched the Primary key "MirrorRing"
             // and never gets here.
-            if (string.Equals(resourcePath, "Art/2DItems/Rings/MirrorRing", System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(resourcePath, "Art/2DItems/Rings/MirrorRing", StringComparison.OrdinalIgnoreCase))
             {
                 return "卡蘭德之觸";
             }
