@@ -166,7 +166,7 @@ namespace Elvivia.Timeless
                 }
                 catch (Exception first) when (IsRuntimeUnavailable(first) && !closed && parentAlive())
                 {
-                    // 先釋放舊控制項，再等待 Runtime 安裝；安裝完成後才重開瀏覽器。
+                    // The old control is released before the runtime install; the browser reopens only after it.
                     ReleaseBrowser();
                     // installing stays true while the install runs, so an exception thrown by
                     // installRuntime is reported as an incomplete install and offers the install
@@ -176,7 +176,7 @@ namespace Elvivia.Timeless
                     message.Text = status.Text + "\r\n安裝完成後會自動開啟永恆珠寶，請保持網路連線。";
                     await installRuntime(lifetime.Token);
                     installing = false;
-                    // 只有代理端仍存活且窗體未關閉時才再重試。
+                    // The retry runs only while the parent lives and the window is open.
                     if (closed || !parentAlive()) { PollParent(); return; }
                     status.Text = message.Text = "正在使用 WebView2 開啟永恆珠寶…";
                     await OpenEmbeddedAsync();
@@ -189,7 +189,7 @@ namespace Elvivia.Timeless
                 if (closed || !parentAlive()) { PollParent(); return; }
                 ready = false;
                 ReleaseBrowser(); back.Enabled = forward.Enabled = false;
-                // 安裝本身失敗也與「未安裝」走同一恢復路徑。
+                // A failed install takes the same recovery path as a missing runtime.
                 bool runtimeMissing = installing || IsRuntimeUnavailable(error);
                 message.Text = runtimeMissing
                     ? "WebView2 尚未就緒。請檢查網路後按「重試自動安裝」，或先用預設瀏覽器開啟永恆珠寶。"
