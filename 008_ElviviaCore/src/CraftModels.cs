@@ -11,14 +11,14 @@ namespace Elvivia.Core
         /// The first name goes to Set and the rest are raised only when Set reports a change, so
         /// computed properties like Display refresh whenever a property they read changes.
         /// </summary>
-        void S<T>(ref T field,T value,params string[] names){if(Set(ref field,value,names[0]))foreach(var name in names.Skip(1))Raise(name);}
-        public string Text{get=>text;set=>S(ref text,value,"Text","Display","AffixLabel");}
-        public string Min{get=>min;set=>S(ref min,value,"Min","MinText");}
-        public string Max{get=>max;set=>S(ref max,value,"Max","MaxText");}
-        public string Tier{get=>tier;set=>S(ref tier,value,"Tier","TierText");}
-        public bool Enabled{get=>enabled;set=>S(ref enabled,value,"Enabled");}
-        public bool Required{get=>required;set=>S(ref required,value,"Required","Display");}
-        public bool Bad{get=>bad;set=>S(ref bad,value,"Bad","Display","TierText");}
+        void SetAndRaise<T>(ref T field,T value,params string[] names){if(Set(ref field,value,names[0]))foreach(var name in names.Skip(1))Raise(name);}
+        public string Text{get=>text;set=>SetAndRaise(ref text,value,"Text","Display","AffixLabel");}
+        public string Min{get=>min;set=>SetAndRaise(ref min,value,"Min","MinText");}
+        public string Max{get=>max;set=>SetAndRaise(ref max,value,"Max","MaxText");}
+        public string Tier{get=>tier;set=>SetAndRaise(ref tier,value,"Tier","TierText");}
+        public bool Enabled{get=>enabled;set=>SetAndRaise(ref enabled,value,"Enabled");}
+        public bool Required{get=>required;set=>SetAndRaise(ref required,value,"Required","Display");}
+        public bool Bad{get=>bad;set=>SetAndRaise(ref bad,value,"Bad","Display","TierText");}
         /// <summary>
         /// Bad takes precedence over Required, so a rule marked both shows only the ✖ prefix.
         /// </summary>

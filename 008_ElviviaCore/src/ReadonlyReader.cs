@@ -62,7 +62,7 @@ public sealed class ReadonlyReader
     /// The reader's current record for the target: (read, reader session, values). Nothing is read
     /// for a different process identity or before the first record exists.
     /// </summary>
-    public (bool, string, Dictionary<string, string>) Snapshot(PoeWindow target)
+    public (bool Read, string Reader, Dictionary<string, string> Values) Snapshot(PoeWindow target)
     {
         var values = new Dictionary<string, string>(StringComparer.Ordinal);
         if (target == null || target.Pid != Pid || target.Started != Started || output == "" || !File.Exists(output)) return (false, "", values);

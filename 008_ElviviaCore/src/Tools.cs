@@ -79,7 +79,7 @@ namespace Elvivia.Core {
             uint pid = unchecked((uint)(target != null ? unchecked((int)target.Pid) : 0)); long started = target != null ? target.Started : 0;
             AreaDecision area = null; var hideout = "0"; long updated = 0;
             // A missing key reads as "0", and an unparsable UpdatedUtcTicks leaves updated at 0.
-            if (target != null) { var snap = engine.Reader.Snapshot(target); if (snap.Item1) { area = ReadonlyReader.ValidateArea(snap.Item3, pid, started, Win32.UtcTicksNow()); string value; hideout = snap.Item3.TryGetValue("IsHideout", out value) ? value : "0"; string update; long.TryParse(snap.Item3.TryGetValue("UpdatedUtcTicks", out update) ? update : "0", out updated); } }
+            if (target != null) { var snap = engine.Reader.Snapshot(target); if (snap.Read) { area = ReadonlyReader.ValidateArea(snap.Values, pid, started, Win32.UtcTicksNow()); string value; hideout = snap.Values.TryGetValue("IsHideout", out value) ? value : "0"; string update; long.TryParse(snap.Values.TryGetValue("UpdatedUtcTicks", out update) ? update : "0", out updated); } }
             // Checks again that the selection did not change while the snapshot was read.
             var current = target != null && engine.ConnectionAllowsFeatures && ReferenceEquals(engine.Selected, target);
             // The number is used up even if the write below fails, so the reader may see gaps but
@@ -160,13 +160,13 @@ namespace Elvivia.Core {
         /// spanning that wrap fails the StartedAt check and is cancelled.
         /// </summary>
         static long Now { get { unchecked { return Environment.TickCount & int.MaxValue; } } }
-        static bool Async(int vk) { return (Win32.GetAsyncKeyState(vk) & 0x8000) != 0; }
+        static bool KeyDown(int vk) { return (Win32.GetAsyncKeyState(vk) & 0x8000) != 0; }
         public TradeCapture(Engine engine) { this.engine = engine; Enabled = engine.Settings.Read("物品查價", "Enabled", "1") == "1"; timer.Tick += (_, __) => Dispatch(); }
         public void Start() {
             if (!Enabled || engine.Preview || !engine.ConnectionAllowsFeatures || engine.Hook == null) { Stop(); return; }
             // C is seeded from its real state, so a C already held at start is not taken as a new
             // press.
-            if (Running) return; generation++; pending = null; fault = ""; ctrlLeft = ctrlRight = false; cDown = Async(0x43);
+            if (Running) return; generation++; pending = null; fault = ""; ctrlLeft = ctrlRight = false; cDown = KeyDown(0x43);
             // Subscribed only once; Stop does not unsubscribe, and OnKey checks Running instead.
             if (!hooked) { hooked = true; engine.Hook.RawKey += OnKey; }
             Running = true; timer.Start();
@@ -189,7 +189,7 @@ namespace Elvivia.Core {
             // different, non-zero number.
             var baseline = unchecked((uint)(shortcut && (ctrlLeft || ctrlRight) ? (int)Win32.GetClipboardSequenceNumber() : 0));
             // Alt, Shift or either Windows key held means this is not a plain Ctrl+C.
-            var modified = Async(0x12) || Async(0x10) || Async(0x5B) || Async(0x5C);
+            var modified = KeyDown(0x12) || KeyDown(0x10) || KeyDown(0x5B) || KeyDown(0x5C);
             // Every new C press drops the previous request, even when this one is rejected.
             cDown = true; generation++; pending = null;
             if (!shortcut || (!ctrlLeft && !ctrlRight) || modified || target == null || target.Pid == 0 || target.Started == 0 || baseline == 0) return;
@@ -234,7 +234,7 @@ namespace Elvivia.Core {
         /// accepted only when owner pid is 0, and must then parse as an item.
         /// </summary>
         static bool OwnerAllowed(IntPtr hwnd, uint owner, uint expected) { return expected != 0 && ((hwnd != IntPtr.Zero && owner == expected) || (hwnd == IntPtr.Zero && owner == 0)); }
-        bool KeysReleased() { return !cDown && !ctrlLeft && !ctrlRight && !Async(0x43) && !Async(0x11) && !Async(0xA2) && !Async(0xA3); }
+        bool KeysReleased() { return !cDown && !ctrlLeft && !ctrlRight && !KeyDown(0x43) && !KeyDown(0x11) && !KeyDown(0xA2) && !KeyDown(0xA3); }
         /// <summary>
         /// The default result is a silent retry on the next tick.
         /// </summary>

@@ -1,13 +1,3 @@
-using System;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Security;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Windows;
-using System.Windows.Controls;
-using System.Web.Script.Serialization;
-
 namespace Elvivia.Core {
     /// <summary>
     /// Holds one parsed item. Every string starts empty rather than null, so callers compare with

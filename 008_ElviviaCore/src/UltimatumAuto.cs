@@ -104,13 +104,13 @@ namespace Elvivia.Core
         internal static List<Ultimatum.Choice> Choices(Snap snap)
         {
             var choices = new List<Ultimatum.Choice>();
-            if (UltimatumTrade.V(snap, "Encounter", "Open") != "1") return choices;
-            int count = (int)UltimatumTrade.N(snap, "Encounter", "Count", 0, 8);
+            if (UltimatumTrade.Text(snap, "Encounter", "Open") != "1") return choices;
+            int count = (int)UltimatumTrade.Number(snap, "Encounter", "Count", 0, 8);
             for (int i = 1; i <= count; i++)
             {
                 string section = "Choice" + i;
-                string V(string key) => UltimatumTrade.V(snap, section, key);
-                choices.Add(Ultimatum.ResolveChoice(i, V("Id"), V("RowId"), V("Name"), V("Desc"), V("Gray") == "1"));
+                string Text(string key) => UltimatumTrade.Text(snap, section, key);
+                choices.Add(Ultimatum.ResolveChoice(i, Text("Id"), Text("RowId"), Text("Name"), Text("Desc"), Text("Gray") == "1"));
             }
             return choices;
         }
@@ -129,7 +129,7 @@ namespace Elvivia.Core
             {
                 await Click(snap, "Choice" + best.Index);
                 await Task.Delay(150);
-                if (UltimatumTrade.V(snap, "Encounter", "W") != "") await Click(snap, "Encounter");
+                if (UltimatumTrade.Text(snap, "Encounter", "W") != "") await Click(snap, "Encounter");
                 State = "已選擇：" + best.Label;
                 engine.Say("自動通牒：已選擇「" + best.Label + "」。");
             }
@@ -143,8 +143,8 @@ namespace Elvivia.Core
         {
             var hwnd = engine.PoeHwnd;
             if (!CanUseGame(hwnd, true)) throw new InvalidOperationException("遊戲焦點或連接已改變。");
-            double x = UltimatumTrade.N(snap, section, "X", 0, 20000), y = UltimatumTrade.N(snap, section, "Y", 0, 20000),
-                w = UltimatumTrade.N(snap, section, "W", 1, 2000), h = UltimatumTrade.N(snap, section, "H", 1, 2000);
+            double x = UltimatumTrade.Number(snap, section, "X", 0, 20000), y = UltimatumTrade.Number(snap, section, "Y", 0, 20000),
+                w = UltimatumTrade.Number(snap, section, "W", 1, 2000), h = UltimatumTrade.Number(snap, section, "H", 1, 2000);
             await ClickAt(hwnd, x + w / 2, y + h / 2);
         }
 
@@ -183,7 +183,7 @@ namespace Elvivia.Core
             try
             {
                 var snap = UltimatumTrade.ParseIni(File.ReadAllText(path));
-                return UltimatumTrade.V(snap, "State", "Session") == session + "_" + number && UltimatumTrade.V(snap, "State", "Status") == "ready" ? snap : null;
+                return UltimatumTrade.Text(snap, "State", "Session") == session + "_" + number && UltimatumTrade.Text(snap, "State", "Status") == "ready" ? snap : null;
             }
             finally { try { File.Delete(path); } catch { } }
         }

@@ -40,7 +40,7 @@ public class UltimatumTests
     public void RenderedSnapshotParsesAsTheTradeAutomationReadsIt()
     {
         var snap = Rendered();
-        Assert.Equal("ready", UltimatumTrade.V(snap, "State", "Status"));
+        Assert.Equal("ready", UltimatumTrade.Text(snap, "State", "Status"));
         Assert.True(UltimatumTrade.Answers(snap, 4321, Started, "s_1"));
         Assert.False(UltimatumTrade.Answers(snap, 4321, Started - 7, "s_1"));
         UltimatumTrade.RequireVendor(snap);
@@ -54,7 +54,7 @@ public class UltimatumTests
         Assert.Empty(UltimatumTrade.Items(snap, "Offer"));
         // Memory cannot read the trial yet, so the plan asks for the copied text of the item.
         var plan = UltimatumTrade.MemoryPlan(snap, new Dictionary<string, string>(), new List<string>());
-        Assert.Equal("memory_unknown", plan.Skipped.Single().Item2.Reason);
+        Assert.Equal("memory_unknown", plan.Skipped.Single().Result.Reason);
         // A verified copy of that item's text makes it eligible at its tier.
         var verified = new Dictionary<string, string> { [UltimatumTrade.Identity(UltimatumTrade.Items(snap).Single())] = "物品種類: 其它\n稀有度: 通貨\n最後通牒雕刻\n--------\n需求獻祭: 神聖石 x1\n--------\n70% 更多怪物生命" };
         Assert.Single(UltimatumTrade.MemoryPlan(snap, verified, new List<string>()).Remainders[70]);
@@ -131,7 +131,7 @@ public class UltimatumTests
         var plan = Ultimatum.Plan(items, new List<string>());
         Assert.Single(plan.Groups);
         Assert.Equal(120, plan.Groups[0].Tier);
-        Assert.Equal(2, plan.Skipped.Count(s => s.Item2.Reason == "duplicate"));
+        Assert.Equal(2, plan.Skipped.Count(s => s.Result.Reason == "duplicate"));
         Assert.Equal(1, plan.Remaining);
     }
 }

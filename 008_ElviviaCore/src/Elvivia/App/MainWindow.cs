@@ -430,8 +430,8 @@ namespace Elvivia
         {
             var lines = new List<string> { "共 " + p.Total + " 件：可交換 " + p.Eligible + "、保留 " + p.Protected + "、略過 " + p.SkippedCount + "、已分組 " + p.Grouped + "、剩餘 " + p.Remaining };
             lines.AddRange(p.Groups.Select(g => "怪物生命 " + g.Tier + "%：" + string.Join("、", g.Items.Select(i => i.Slot))));
-            lines.AddRange(p.Kept.Select(k => "保留 " + k.Item1.Slot + "：" + k.Item2.Matched));
-            lines.AddRange(p.Skipped.Select(k => "略過 " + k.Item1.Slot + "：" + Ultimatum.ReasonText(k.Item2.Reason)));
+            lines.AddRange(p.Kept.Select(k => "保留 " + k.Item.Slot + "：" + k.Result.Matched));
+            lines.AddRange(p.Skipped.Select(k => "略過 " + k.Item.Slot + "：" + Ultimatum.ReasonText(k.Result.Reason)));
             return string.Join("\n", lines);
         }
     }

@@ -107,8 +107,8 @@ public static class Ultimatum
 
     private static readonly Regex ControlChars = new Regex("[\\x00-\\x1F\\x7F]");
     private static readonly Regex Invisible = new Regex("[\\x00-\\x09\\x0B\\x0C\\x0E-\\x1F\\x7F-\\x9F\u200B-\u200F\u202A-\u202E\u2060-\u206F\uFEFF]");
-    private static readonly Regex Header1 = new Regex("^(Item Class|物品種類)[:：] ?(.+)$");
-    private static readonly Regex Header2 = new Regex("^(Rarity|稀有度)[:：] ?(.+)$");
+    private static readonly Regex ItemClassHeader = new Regex("^(Item Class|物品種類)[:：] ?(.+)$");
+    private static readonly Regex RarityHeader = new Regex("^(Rarity|稀有度)[:：] ?(.+)$");
     private static readonly Regex AnyHeader = new Regex("^(Item Class|物品種類|Rarity|稀有度)[:：]");
     private static readonly Regex Sacrifice = new Regex("^需求獻祭[:：]\\s*(?:x\\d+|\\s*)$",
         RegexOptions.Multiline);
@@ -190,7 +190,7 @@ public static class Ultimatum
 
     // ===== 判斷 =====
 
-    private static UltResult R(string text, string reason, int tier = 0, string matched = "")
+    private static UltResult Result(string text, string reason, int tier = 0, string matched = "")
     {
         return new UltResult { Text = text, Reason = reason, Tier = tier, Matched = matched };
     }
@@ -200,8 +200,8 @@ public static class Ultimatum
     public static UltResult Classify(string text, IList<string> words = null)
     {
         // Only spaces and tabs count as blank here. The length cap runs before any normalization.
-        if (text == null || text.Trim(' ', '\t') == "") return R("", "empty");
-        if (text.Length > 32768) return R("", "invalid_text");
+        if (text == null || text.Trim(' ', '\t') == "") return Result("", "empty");
+        if (text.Length > 32768) return Result("", "invalid_text");
 
         // 只剝開頭一個 BOM
         if (text.Length > 0 && text[0] == '\uFEFF') text = text.Substring(1);
@@ -213,7 +213,7 @@ public static class Ultimatum
             // Null words means the default list. A failure while building it becomes a result code
             // instead of an exception.
             try { words = Keywords(null); }
-            catch { return R(text, "invalid_keywords"); }
+            catch { return Result(text, "invalid_keywords"); }
         }
         // Keywords are checked before any format check, so a match anywhere in the text, headers
         // included, returns "protected" even for text that is not an inscribed ultimatum or that
@@ -221,35 +221,35 @@ public static class Ultimatum
         foreach (string w in words)
         {
             if (text.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)
-                return R(text, "protected", 0, w);
+                return Result(text, "protected", 0, w);
         }
 
         // The first BOM was already removed, so any further U+FEFF, zero-width or bidi mark
         // rejects the text. Line feeds are outside this class, and carriage returns were converted
         // above.
-        if (Invisible.IsMatch(text)) return R(text, "invalid_text");
+        if (Invisible.IsMatch(text)) return Result(text, "invalid_text");
 
         string[] lines = text.Split('\n');
         int i = 0;
         // At least four lines keep the header and base-type lookups below in range. The separator
         // index is still checked because the optional item class line shifts it by one.
-        if (lines.Length < 4) return R(text, "invalid_header");
+        if (lines.Length < 4) return Result(text, "invalid_header");
         // The item class line is optional. The rarity line is not.
-        if (Header1.IsMatch(lines[i].Trim())) i++;
-        if (!Header2.IsMatch(lines[i].Trim())) return R(text, "invalid_header");
+        if (ItemClassHeader.IsMatch(lines[i].Trim())) i++;
+        if (!RarityHeader.IsMatch(lines[i].Trim())) return Result(text, "invalid_header");
         i++;
 
         string baseType = lines[i].Trim();
         // The Chinese base type must match exactly. The English one is compared ignoring case.
         if (baseType != "最後通牒雕刻" && baseType.ToLowerInvariant() != "inscribed ultimatum")
-            return R(text, "not_ultimatum");
+            return Result(text, "not_ultimatum");
         i++;
         if (lines.Length <= i || lines[i].Trim() != "--------")
-            return R(text, "invalid_header");
+            return Result(text, "invalid_header");
 
         // 沒有獻祭內容的雕刻不送出
         if (Sacrifice.IsMatch(text) || text.Contains("需求獻祭:  x"))
-            return R(text, "missing_sacrifice");
+            return Result(text, "missing_sacrifice");
 
         var tierMatches = new List<int>();
         bool looseLife = false;
@@ -261,7 +261,7 @@ public static class Ultimatum
                 .Trim().Replace("％", "%");
             // A second header line inside the body means more than one item's text, so the whole
             // text is refused.
-            if (AnyHeader.IsMatch(l)) return R(text, "invalid_header");
+            if (AnyHeader.IsMatch(l)) return Result(text, "invalid_header");
             Match m = Life.Match(l);
             if (m.Success)
             {
@@ -269,24 +269,24 @@ public static class Ultimatum
                 // Refuses more than three digits or a leading zero, e.g. "070" or "1200", before
                 // parsing. This also keeps int.Parse from overflowing.
                 if (num.Length > 3 || (num.Length > 1 && num[0] == '0'))
-                    return R(text, "unknown_tier");
+                    return Result(text, "unknown_tier");
                 tierMatches.Add(int.Parse(num, CultureInfo.InvariantCulture));
             }
             else if (l.Contains("更多怪物生命") || LifeLoose.IsMatch(l)) looseLife = true;
         }
         // Two exact life lines, or one exact and one loose, cannot be told apart and are refused.
         if (tierMatches.Count > 1 || (tierMatches.Count > 0 && looseLife))
-            return R(text, "ambiguous_tier");
+            return Result(text, "ambiguous_tier");
         // With no life line at all the item is eligible at tier 0. A life line that is not in the
         // exact form only sets looseLife, which gives unknown_tier instead of a guess.
         if (tierMatches.Count == 0)
-            return R(text, looseLife ? "unknown_tier" : "eligible");
+            return Result(text, looseLife ? "unknown_tier" : "eligible");
         int tier = tierMatches[0];
         // A well-formed value that is not listed, such as 50, is refused rather than mapped to a
         // nearby tier.
-        if (!Tiers.Contains(tier)) return R(text, "unknown_tier");
+        if (!Tiers.Contains(tier)) return Result(text, "unknown_tier");
 
-        return R(text, "eligible", tier);
+        return Result(text, "eligible", tier);
     }
 
     // ===== 物品識別與計畫 =====
@@ -346,11 +346,11 @@ public static class Ultimatum
             // The check order decides the reason: missing id or text, then stale, then duplicate,
             // then bad position, and only then the text. A duplicate id with an invalid position
             // reports "duplicate".
-            if (k == "" || item.Text == null) r = R("", "invalid_item");
-            else if (item.Stale) r = R("", "stale");
+            if (k == "" || item.Text == null) r = Result("", "invalid_item");
+            else if (item.Stale) r = Result("", "stale");
             else if (itemCounts[k] > 1 ||
-                     (sk != "" && sk != "!invalid" && slotCounts[sk] > 1)) r = R("", "duplicate");
-            else if (sk == "!invalid") r = R("", "invalid_position");
+                     (sk != "" && sk != "!invalid" && slotCounts[sk] > 1)) r = Result("", "duplicate");
+            else if (sk == "!invalid") r = Result("", "invalid_position");
             else r = Classify(item.Text, words);
 
             if (r.Eligible)
