@@ -55,8 +55,8 @@ internal sealed class SnapshotReadException : Exception
 /// </summary>
 internal static class Protocol
 {
-    static string F(float value) => value.ToString("R", CultureInfo.InvariantCulture);
-    static string B(bool? value) => value == true ? "1" : "0";
+    static string Invariant(float value) => value.ToString("R", CultureInfo.InvariantCulture);
+    static string Flag(bool? value) => value == true ? "1" : "0";
 
     /// <summary>
     /// A value stays on its own line and cannot open a section: line breaks become spaces and
@@ -88,12 +88,12 @@ internal static class Protocol
         var inventory = snapshot.Inventory; var vendor = snapshot.Vendor; var projection = inventory.Projection;
         Key("Global", snapshot.GameGlobal); Key("Player", inventory.PlayerAddress); Key("Area", snapshot.Area);
         Key("CameraWidth", projection?.CameraWidth); Key("CameraHeight", projection?.CameraHeight);
-        Key("UiScale", projection == null ? "" : F(projection.UiScale));
-        Key("CursorState", inventory.CursorState); Key("InteractionBlocked", B(inventory.InteractionBlocked));
-        Key("StashOpen", B(inventory.IsStashOpen)); Key("GuildStashOpen", B(inventory.IsGuildStashOpen)); Key("TradeOpen", B(inventory.IsTradeOpen));
+        Key("UiScale", projection == null ? "" : Invariant(projection.UiScale));
+        Key("CursorState", inventory.CursorState); Key("InteractionBlocked", Flag(inventory.InteractionBlocked));
+        Key("StashOpen", Flag(inventory.IsStashOpen)); Key("GuildStashOpen", Flag(inventory.IsGuildStashOpen)); Key("TradeOpen", Flag(inventory.IsTradeOpen));
         var targets = inventory.Targets ?? Array.Empty<InventoryUiTarget>();
         Section("Inventory");
-        Key("Open", B(inventory.IsInventoryOpen)); Key("Complete", B(inventory.IsComplete)); Key("Stable", B(inventory.IsStable));
+        Key("Open", Flag(inventory.IsInventoryOpen)); Key("Complete", Flag(inventory.IsComplete)); Key("Stable", Flag(inventory.IsStable));
         Key("Address", inventory.InventoryAddress); Key("Count", targets.Count);
         for (int i = 0; i < targets.Count; i++)
         {
@@ -104,8 +104,8 @@ internal static class Protocol
             Key("TrialKnown", 0);
         }
         Section("Vendor");
-        Key("Open", B(vendor.IsVendorOpen)); Key("Complete", B(vendor.IsComplete)); Key("Stable", B(vendor.IsStable)); Key("Address", vendor.VendorAddress);
-        Key("OfferComplete", B(vendor.OfferItemsComplete)); Key("RewardComplete", B(vendor.RewardItemsComplete));
+        Key("Open", Flag(vendor.IsVendorOpen)); Key("Complete", Flag(vendor.IsComplete)); Key("Stable", Flag(vendor.IsStable)); Key("Address", vendor.VendorAddress);
+        Key("OfferComplete", Flag(vendor.OfferItemsComplete)); Key("RewardComplete", Flag(vendor.RewardItemsComplete));
         // An unread list is "unknown", never zero items.
         Key("OfferCount", vendor.OfferedItems?.Count.ToString(CultureInfo.InvariantCulture) ?? "unknown");
         Key("RewardCount", vendor.RewardItems?.Count.ToString(CultureInfo.InvariantCulture) ?? "unknown");
@@ -121,21 +121,21 @@ internal static class Protocol
         Section("Accept");
         Key("Known", accept is { IsVisible: true } ? "1" : "0");
         Key("Enabled", vendor.ConfirmationEnabled is bool enabled ? (enabled ? "1" : "0") : "unknown");
-        if (accept != null) { Key("X", F(accept.Bounds.ClientX)); Key("Y", F(accept.Bounds.ClientY)); Key("W", F(accept.Bounds.Width)); Key("H", F(accept.Bounds.Height)); }
+        if (accept != null) { Key("X", Invariant(accept.Bounds.ClientX)); Key("Y", Invariant(accept.Bounds.ClientY)); Key("W", Invariant(accept.Bounds.Width)); Key("H", Invariant(accept.Bounds.Height)); }
         var hover = snapshot.Hover;
         Section("Hover");
         Key("Known", hover.Known ? "1" : "0"); Key("Kind", hover.Kind); Key("Item", hover.Item); Key("Widget", hover.Widget);
-        Key("X", F(hover.X)); Key("Y", F(hover.Y)); Key("W", F(hover.W)); Key("H", F(hover.H)); Key("Reason", hover.Reason);
+        Key("X", Invariant(hover.X)); Key("Y", Invariant(hover.Y)); Key("W", Invariant(hover.W)); Key("H", Invariant(hover.H)); Key("Reason", hover.Reason);
         if (snapshot.Encounter is not Encounter encounter) return text.ToString();
         Section("Encounter");
         Key("Open", encounter.Open ? "1" : "0"); Key("Count", encounter.Choices.Count);
-        if (encounter.Accept is VendorUiBounds button) { Key("X", F(button.ClientX)); Key("Y", F(button.ClientY)); Key("W", F(button.Width)); Key("H", F(button.Height)); }
+        if (encounter.Accept is VendorUiBounds button) { Key("X", Invariant(button.ClientX)); Key("Y", Invariant(button.ClientY)); Key("W", Invariant(button.Width)); Key("H", Invariant(button.Height)); }
         for (int i = 0; i < encounter.Choices.Count; i++)
         {
             var c = encounter.Choices[i];
             Section("Choice" + (i + 1));
             Key("Id", c.Id); Key("RowId", c.RowId); Key("Name", c.Name); Key("Desc", c.Description); Key("Gray", c.Gray ? "1" : "0");
-            Key("X", F(c.Bounds.ClientX)); Key("Y", F(c.Bounds.ClientY)); Key("W", F(c.Bounds.Width)); Key("H", F(c.Bounds.Height));
+            Key("X", Invariant(c.Bounds.ClientX)); Key("Y", Invariant(c.Bounds.ClientY)); Key("W", Invariant(c.Bounds.Width)); Key("H", Invariant(c.Bounds.Height));
         }
         return text.ToString();
     }
@@ -144,7 +144,7 @@ internal static class Protocol
     {
         key("Item", item); key("Widget", widget); key("Metadata", metadata); key("Quantity", quantity); key("ItemState", state);
         key("Width", width); key("Height", height);
-        key("X", x is float fx ? F(fx) : ""); key("Y", y is float fy ? F(fy) : ""); key("W", w is float fw ? F(fw) : ""); key("H", h is float fh ? F(fh) : "");
+        key("X", x is float fx ? Invariant(fx) : ""); key("Y", y is float fy ? Invariant(fy) : ""); key("W", w is float fw ? Invariant(fw) : ""); key("H", h is float fh ? Invariant(fh) : "");
     }
 
     /// <summary>
@@ -185,13 +185,13 @@ internal static class SnapshotComparison
     {
         if (widget == null || item == null) return Hover.Unknown("hover_unreadable");
         var matches = (inventory.Targets ?? Array.Empty<InventoryUiTarget>())
-            .Where(t => t.WidgetAddress == widget && t.ItemAddress == item).Select(t => ("inventory", t.Bounds.ClientX, t.Bounds.ClientY, t.Bounds.Width, t.Bounds.Height))
-            .Concat(new[] { ("offer", vendor.OfferedItems), ("reward", vendor.RewardItems) }.SelectMany(list => (list.Item2 ?? Array.Empty<VendorOfferItem>())
+            .Where(t => t.WidgetAddress == widget && t.ItemAddress == item).Select(t => (Kind: "inventory", X: t.Bounds.ClientX, Y: t.Bounds.ClientY, W: t.Bounds.Width, H: t.Bounds.Height))
+            .Concat(new[] { (Kind: "offer", Items: vendor.OfferedItems), (Kind: "reward", Items: vendor.RewardItems) }.SelectMany(list => (list.Items ?? Array.Empty<VendorOfferItem>())
                 .Where(v => v.WidgetAddress == widget && v.ItemAddress == item && v.Bounds != null)
-                .Select(v => (list.Item1, v.Bounds!.ClientX, v.Bounds.ClientY, v.Bounds.Width, v.Bounds.Height)))).ToList();
+                .Select(v => (list.Kind, X: v.Bounds!.ClientX, Y: v.Bounds.ClientY, W: v.Bounds.Width, H: v.Bounds.Height)))).ToList();
         if (matches.Count != 1) return Hover.Unknown(matches.Count == 0 ? "hover_not_item" : "hover_ambiguous");
         var m = matches[0];
-        return new Hover(true, m.Item1, widget, item, m.Item2, m.Item3, m.Item4, m.Item5, "");
+        return new Hover(true, m.Kind, widget, item, m.X, m.Y, m.W, m.H, "");
     }
 
     /// <summary>

@@ -17,7 +17,7 @@ namespace Elvivia.Ultimatum
         private int bytes;
         private readonly Dictionary<(long, int), byte[]> values = new Dictionary<(long, int), byte[]>();
         private readonly Dictionary<(long, int, int), byte[]> strings = new Dictionary<(long, int, int), byte[]>();
-        private readonly List<(long, byte[])> proof = new List<(long, byte[])>();
+        private readonly List<(long Address, byte[] Bytes)> proof = new List<(long, byte[])>();
 
         internal VerifiedReadPass(IMemoryAccessor memory, CancellationToken token, int maxReads, int maxBytes)
         {
@@ -51,8 +51,8 @@ namespace Elvivia.Ultimatum
             // unstable.
             for (int i = proof.Count - 1; i >= 0; i--)
             {
-                var old = proof[i]; byte[] now = Read(old.Item1, old.Item2.Length, false);
-                if (now == null || !now.SequenceEqual(old.Item2)) return false;
+                var old = proof[i]; byte[] now = Read(old.Address, old.Bytes.Length, false);
+                if (now == null || !now.SequenceEqual(old.Bytes)) return false;
             }
             return true;
         }
