@@ -13,7 +13,7 @@ namespace Elvivia
     {
         public App()
         {
-            Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("pack://application:,,,/ElviviaApp;component/src/Elvivia/App/Theme.xaml") });
+            Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("pack://application:,,,/ElviviaApp;component/src/Elvivia/Theme.xaml") });
             ShutdownMode = ShutdownMode.OnMainWindowClose;
         }
 
