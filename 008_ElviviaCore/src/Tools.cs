@@ -187,7 +187,7 @@ namespace Elvivia.Core {
             var shortcut = Enabled && !engine.Preview && !engine.Applying && target != null && Win32.GetForegroundWindow() == target.Hwnd;
             // The clipboard sequence is taken before the game copies. A later read must see a
             // different, non-zero number.
-            var baseline = unchecked((uint)(shortcut && (ctrlLeft || ctrlRight) ? (int)Win32.GetClipboardSequenceNumber() : 0));
+            var baseline = shortcut && (ctrlLeft || ctrlRight) ? Win32.GetClipboardSequenceNumber() : 0u;
             // Alt, Shift or either Windows key held means this is not a plain Ctrl+C.
             var modified = KeyDown(0x12) || KeyDown(0x10) || KeyDown(0x5B) || KeyDown(0x5C);
             // Every new C press drops the previous request, even when this one is rejected.
